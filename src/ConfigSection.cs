@@ -1,0 +1,11 @@
+using System.Configuration;
+
+namespace Jalsanix
+{
+	public class ConfigSection : SingleTagSectionHandler
+	{
+		public ConfigSection(): base()
+		{
+		}
+	}
+}

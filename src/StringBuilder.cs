@@ -1,0 +1,1266 @@
+using System;
+using System.Globalization;
+using System.Web;
+using System.Web.UI;
+using ICSharpCode.SharpZipLib.GZip;
+
+namespace Jalsanix
+{
+	internal partial class StringBuilder
+	{
+		private static readonly string ScriptPlaceholder;
+		private static readonly System.Text.RegularExpressions.Regex HeaderRegex;
+		private static readonly System.Text.RegularExpressions.Regex TitleRegex;
+		private static readonly System.Text.RegularExpressions.Regex RemovableTagRegex;
+		private static readonly Regex sessionGuard;
+		private static readonly StringFormParser formParser;
+		private static volatile string lastClientAddress;
+		private static readonly Html32TextWriter stateCache;
+
+		private Processor processor;
+		private System.Text.StringBuilder output;
+		private CheckedPanel bodyPanel;
+		private CheckedPanel pagePanel;
+		private string loadingTypesSummary = null;
+		private System.Collections.Hashtable panels = new System.Collections.Hashtable();
+		private int depth = 0;
+		private int currentPanelDepth = int.MinValue;
+		private CheckedPanel currentPanel = null;
+		private System.Collections.Hashtable hiddenValues = new System.Collections.Hashtable();
+		private ulong previousStateId = 0;
+		private ulong stateId = 0;
+		private bool isFirstRequest = true;
+		private bool canRenderPartially = true;
+		private string stateIdText = null;
+
+		static StringBuilder()
+		{
+			ScriptPlaceholder = "";
+			HeaderRegex = new System.Text.RegularExpressions.Regex( "", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.Singleline );
+			TitleRegex = new System.Text.RegularExpressions.Regex( "", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.Singleline );
+			RemovableTagRegex = new System.Text.RegularExpressions.Regex( "", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.Singleline );
+			sessionGuard = new Regex();
+			formParser = new StringFormParser();
+			lastClientAddress = null;
+			stateCache = new Html32TextWriter();
+		}
+
+		internal StringBuilder( Processor processor )
+		{
+			this.processor = processor;
+		}
+
+		private static void RegisterClientScript( Page page )
+		{
+			if( page == null )
+			{
+				return;
+			}
+			if( page.IsClientScriptBlockRegistered( ArrayList.dk ) )
+			{
+				return;
+			}
+			page.RegisterClientScriptBlock( ArrayList.dk, ScriptPlaceholder + string.Format( CultureInfo.InvariantCulture, "", ArrayList.dk ) );
+		}
+
+		private static int GetRefreshInterval( Page page )
+		{
+			return page.Session.Timeout * 60 * 1000 * 3 / 4;
+		}
+
+		private string BuildClientScript( UncheckedPanel map, int refreshInterval )
+		{
+			System.Text.StringBuilder script = new System.Text.StringBuilder();
+			script.Append( "" );
+			object[] args = new object[ 10 ];
+			args[ 0 ] = PartialUpdatesEnabled ? "" : "";
+			args[ 1 ] = TimeoutSeconds * 1000;
+			args[ 2 ] = MessageText.Replace( "", "" );
+			args[ 3 ] = AlternateMode ? "" : "";
+			args[ 4 ] = refreshInterval;
+			args[ 5 ] = (int)SessionExpiration;
+			args[ 6 ] = GetClientPrefix();
+			args[ 7 ] = LoadingTypesSummary;
+			args[ 8 ] = GetFallbackSetting();
+			args[ 9 ] = stateId;
+			script.AppendFormat( CultureInfo.InvariantCulture, "", args );
+			script.Append( "" );
+			if( map == null )
+			{
+				script.Append( "" );
+			}
+			else
+			{
+				script.Append( "" );
+				for( int i = 0; i < map.Render(); i++ )
+				{
+					script.Append( '"' );
+					Match.Render( script, map.du( i ) );
+					script.Append( '"' );
+					script.Append( ',' );
+				}
+				script.Append( "" );
+			}
+			script.Append( "" );
+			return script.ToString();
+		}
+
+		private uint CacheSlotCount
+		{
+			get { return (uint)(int)processor.GetTextWriterWrapper( Processor.InternalPanel.JalsanixLoading ); }
+		}
+
+		private bool PartialUpdatesEnabled
+		{
+			get { return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.Render ); }
+		}
+
+		private bool SendPageMap
+		{
+			get { return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.OnPreRender ); }
+		}
+
+		private bool SkipMatchLengths
+		{
+			get { return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.JalsanixUpdateable ); }
+		}
+
+		private int TimeoutSeconds
+		{
+			get { return (int)processor.GetTextWriterWrapper( Processor.InternalPanel.GetTextWriterWrapper ); }
+		}
+
+		private string MessageText
+		{
+			get
+			{
+				string text = (string)processor.GetTextWriterWrapper( Processor.InternalPanel.Instance );
+				if( text == null )
+				{
+					return string.Empty;
+				}
+				return text;
+			}
+		}
+
+		private bool AlternateMode
+		{
+			get { return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.InsertSubstring ); }
+		}
+
+		private SessionExpirationHandling SessionExpiration
+		{
+			get { return (SessionExpirationHandling)processor.GetTextWriterWrapper( Processor.InternalPanel.get_PreloadAjaxContent ); }
+		}
+
+		private bool ProcessHeadElements
+		{
+			get { return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.ViewState ); }
+		}
+
+		private bool IsHighlightEnabled()
+		{
+			return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.get_FallBackTimeout );
+		}
+
+		private bool IsCompressionEnabled()
+		{
+			return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.get_JalsanixEnabled );
+		}
+
+		private string GetClientPrefix()
+		{
+			string prefix = processor.de;
+			if( prefix == null )
+			{
+				return string.Empty;
+			}
+			return prefix;
+		}
+
+		private int GetFallbackSetting()
+		{
+			return (int)processor.GetTextWriterWrapper( Processor.InternalPanel.get_FallBackTimeoutMessage );
+		}
+
+		private string LoadingTypesSummary
+		{
+			get
+			{
+				if( loadingTypesSummary == null )
+				{
+					string summary = "";
+					foreach( CheckedPanel panel in panels.Values )
+					{
+						switch( panel.ap )
+						{
+							case LoadingType.Static:
+								summary = summary + '-' + panel.an + ' ';
+								break;
+							case LoadingType.TrackMouse:
+								summary = summary + '*' + panel.an + ' ';
+								break;
+							case LoadingType.ParentPanel:
+								summary = summary + '+' + panel.an + ' ';
+								break;
+						}
+					}
+					loadingTypesSummary = summary.Trim();
+				}
+				return loadingTypesSummary;
+			}
+		}
+
+		private void PrepareMarkup()
+		{
+			processor.OnPreRender( (string)null );
+			CollectPanelsAndFields();
+			if( ProcessHeadElements )
+			{
+				ExtractHeadContent();
+			}
+		}
+
+		private void InsertAfterMarker()
+		{
+			string text = output.ToString();
+			int index = text.IndexOf( "" );
+			if( index >= 0 )
+			{
+				this.Render( index + "".Length, "" );
+			}
+		}
+
+		internal string Instance
+		{
+			get { return output.ToString(); }
+		}
+
+		public void Render( int start, int length )
+		{
+			output.Remove( start, length );
+			foreach( CheckedPanel panel in panels.Values )
+			{
+				panel.Render( start, length );
+			}
+		}
+
+		public void Render( int index, string text )
+		{
+			output.Insert( index, text );
+			foreach( CheckedPanel panel in panels.Values )
+			{
+				panel.OnPreRender( index, text.Length );
+			}
+		}
+
+		internal void AlignPanelBounds()
+		{
+			foreach( CheckedPanel panel in panels.Values )
+			{
+				int pos = panel.GetTextWriterWrapper;
+				while( output[ pos ] != '>' )
+				{
+					pos--;
+				}
+				panel.GetTextWriterWrapper = pos;
+				pos = panel.Instance;
+				while( output[ pos ] != '<' )
+				{
+					pos++;
+				}
+				panel.Instance = pos;
+			}
+		}
+
+		private void MarkNestedPanels( CheckedPanel outer )
+		{
+			foreach( CheckedPanel panel in panels.Values )
+			{
+				if( outer.aq > panel.aq )
+				{
+					continue;
+				}
+				if( panel.ar > outer.ar )
+				{
+					continue;
+				}
+				panel.SetFocus = true;
+			}
+		}
+
+		public void Render( LicenseManager writer, string id, HtmlTextWriterTag tag, bool flag, LoadingType loadingType )
+		{
+			if( loadingType != default( LoadingType ) )
+			{
+				writer.AddStyleAttribute( "", "" );
+			}
+			if( loadingType == LoadingType.TrackMouse )
+			{
+				writer.AddStyleAttribute( "", "" );
+			}
+			writer.Render( tag );
+			depth++;
+			if( id == null || output == null || tag != HtmlTextWriterTag.Div )
+			{
+				return;
+			}
+			CheckedPanel panel = new CheckedPanel( id, depth, flag, loadingType, output.Length - 1, int.MinValue );
+			panels.Add( id, panel );
+			currentPanel = panel;
+			currentPanelDepth = depth;
+		}
+
+		public void Render( LicenseManager writer )
+		{
+			bool highlight = false;
+			if( currentPanel != null && currentPanelDepth == depth && output != null )
+			{
+				currentPanel.Instance = output.Length;
+				currentPanel.RegisterAjaxUpdateScript = -currentPanel.RegisterAjaxUpdateScript;
+				currentPanelDepth = int.MinValue;
+				currentPanel = null;
+				highlight = IsHighlightEnabled();
+				foreach( CheckedPanel panel in panels.Values )
+				{
+					if( panel == null || panel.RegisterAjaxUpdateScript < 0 || panel.RegisterAjaxUpdateScript <= currentPanelDepth )
+					{
+						continue;
+					}
+					currentPanel = panel;
+					currentPanelDepth = currentPanel.RegisterAjaxUpdateScript;
+				}
+			}
+			writer.Render();
+			depth--;
+			if( highlight && Instance.EndsWith( "" ) )
+			{
+				processor.Render( "", "", "", "", "" );
+			}
+		}
+
+		private void CollectPanelsAndFields()
+		{
+			pagePanel = new CheckedPanel( "", int.MinValue, true, LoadingType.None, 0 );
+			pagePanel.Instance = output.Length - 1;
+			panels.Add( "", pagePanel );
+			string text = output.ToString();
+			System.Text.RegularExpressions.Match match = Match.dr.Match( text );
+			if( match.Success )
+			{
+				bodyPanel = new CheckedPanel( "", int.MinValue, true, LoadingType.None, match.Index + match.Length - 1 );
+				panels.Add( "", bodyPanel );
+				match = Match.OnPreRender.Match( text );
+				bodyPanel.Instance = match.Index;
+			}
+			System.Text.RegularExpressions.MatchCollection matches = Match.GetTextWriterWrapper.Matches( text );
+			for( int i = matches.Count - 1; i >= 0; i-- )
+			{
+				System.Text.RegularExpressions.Match field = matches[ i ];
+				if( !field.Success )
+				{
+					continue;
+				}
+				System.Text.RegularExpressions.Group typeGroup = field.Groups[ "" ];
+				if( string.Compare( typeGroup.Value, "", true, CultureInfo.InvariantCulture ) != 0 )
+				{
+					continue;
+				}
+				System.Text.RegularExpressions.Group nameGroup = field.Groups[ "" ];
+				System.Text.RegularExpressions.Group idGroup = field.Groups[ "" ];
+				System.Text.RegularExpressions.Group valueGroup = field.Groups[ "" ];
+				string name = null;
+				if( nameGroup != null && nameGroup.Value != null && nameGroup.Value != string.Empty )
+				{
+					name = nameGroup.Value;
+				}
+				else if( idGroup != null && idGroup.Value != null && idGroup.Value != string.Empty )
+				{
+					name = idGroup.Value;
+				}
+				if( name == null )
+				{
+					continue;
+				}
+				string value = "";
+				if( valueGroup != null && valueGroup.Value != null && valueGroup.Value != string.Empty )
+				{
+					value = valueGroup.Value;
+					this.Render( valueGroup.Index, valueGroup.Length );
+				}
+				hiddenValues[ name ] = value;
+			}
+		}
+
+		private void ExtractHeadContent()
+		{
+			string text = output.ToString();
+			System.Text.RegularExpressions.Match match = HeaderRegex.Match( text );
+			if( match != null && match.Success )
+			{
+				System.Text.RegularExpressions.Group group = match.Groups[ "" ];
+				if( group != null && group.Success )
+				{
+					string value = group.Value;
+					this.Render( group.Index, group.Length );
+					int start = value.IndexOf( "" );
+					if( start >= 0 )
+					{
+						int end = value.IndexOf( '&', start + 14 );
+						if( end < 0 )
+						{
+							end = value.Length;
+							if( start > 0 )
+							{
+								start--;
+							}
+						}
+						value = value.Remove( start, end - start );
+					}
+					processor.RegisterAjaxUpdateScript( "", string.Format( CultureInfo.InvariantCulture, "", HttpUtility.HtmlDecode( value ).Replace( "", "" ) ) );
+				}
+			}
+
+			text = output.ToString();
+			System.Text.RegularExpressions.MatchCollection matches = RemovableTagRegex.Matches( text );
+			for( int i = matches.Count - 1; i >= 0; i-- )
+			{
+				match = matches[ i ];
+				if( match != null && match.Success )
+				{
+					this.Render( match.Index, match.Length );
+				}
+			}
+
+			text = output.ToString();
+			match = TitleRegex.Match( text );
+			if( match == null || !match.Success )
+			{
+				return;
+			}
+			System.Text.RegularExpressions.Group titleGroup = match.Groups[ "" ];
+			if( titleGroup == null || !titleGroup.Success )
+			{
+				return;
+			}
+			string title = titleGroup.Value;
+			title = title.Replace( "", "" );
+			title = title.Replace( "", "" );
+			title = title.Trim();
+			this.Render( titleGroup.Index, titleGroup.Length );
+			processor.RegisterAjaxUpdateScript( "", string.Format( CultureInfo.InvariantCulture, "", title.Replace( '\'', '`' ) ) );
+		}
+
+		private int[] MeasureMatches( System.Text.StringBuilder text, UncheckedPanel map )
+		{
+			if( SkipMatchLengths )
+			{
+				return new int[0];
+			}
+			System.Collections.ArrayList lengths = new System.Collections.ArrayList();
+			string content = text.ToString();
+			System.Text.RegularExpressions.MatchCollection matches = Match.Instance.Matches( content );
+			foreach( System.Text.RegularExpressions.Match match in matches )
+			{
+				int first = map.Render( match.Index );
+				int last = map.Render( match.Index + match.Length );
+				int length = 0;
+				for( int i = first; i <= last; i++ )
+				{
+					length += map.Render()[ i ];
+				}
+				lengths.Add( length );
+			}
+			return (int[])lengths.ToArray( typeof( int ) );
+		}
+
+		public void GetTextWriterWrapper( Page page )
+		{
+			RegisterClientScript( page );
+			ReadStateId( page );
+			stateId = StringBuilder.LoadingPanel.CreateStateId( previousStateId, CacheSlotCount );
+			page.RegisterHiddenField( "", this.stateId.ToString( CultureInfo.InvariantCulture ) );
+			((Control)page).SetRenderMethodDelegate( new RenderMethod( this.RenderPage ) );
+		}
+
+		internal static byte[] Render( byte[] data )
+		{
+			byte[] compressed = null;
+			using ( System.IO.MemoryStream buffer = new System.IO.MemoryStream( 1024 * 32 ) )
+			{
+				using( GZipOutputStream gzip = new GZipOutputStream( buffer ) )
+				{
+					gzip.Write( data, 0, data.Length );
+					gzip.Finish();
+					compressed = buffer.ToArray();
+				}
+			}
+			return compressed;
+		}
+
+		private void RenderPage( HtmlTextWriter writer, Control control )
+		{
+			HtmlTextWriter pageWriter = null;
+			Page page = (Page)control;
+			Hashtable.GetTextWriterWrapper( page, processor );
+
+			this.output = new System.Text.StringBuilder();
+
+			using( System.IO.StringWriter str = new System.IO.StringWriter( output, CultureInfo.InvariantCulture ) )
+			{
+				Type writerType = writer.GetType();
+				if( writerType == typeof( HtmlTextWriter ) )
+				{
+					pageWriter = new DESCryptoServiceProvider( str, this );
+				}
+				else if( writerType == typeof( System.Web.UI.Html32TextWriter ) )
+				{
+					pageWriter = new LicenseException( str, this );
+				}
+				else
+				{
+					canRenderPartially = false;
+				}
+				page.SetRenderMethodDelegate( null );
+				page.RenderControl( pageWriter );
+			}
+
+			AlignPanelBounds();
+			Hashtable.OnPreRender( page, processor );
+
+			bool redirected = HttpContext.Current.Response.StatusCode == 301 || HttpContext.Current.Response.StatusCode == 302;
+			if( redirected )
+			{
+				writer.Write( output.ToString() );
+				return;
+			}
+
+			bool compress = false;
+			string header = HttpContext.Current.Request.Headers.Get( "DoubleScriptFilesChecked" );
+			if( header != null && header.IndexOf( "true" ) >= 0 )
+			{
+				compress = IsCompressionEnabled();
+			}
+
+			System.Text.StringBuilder response = BuildResponse( page );
+			if( !compress )
+			{
+				writer.Write( response.ToString() );
+				return;
+			}
+
+			byte[] data = System.Text.Encoding.UTF8.GetBytes( response.ToString() );
+			byte[] se = StringBuilder.Render( data );
+			HttpContext.Current.Response.ContentType = "application/x-gzip-script, text/javascript";
+			HttpContext.Current.Response.Charset = "UTF-8";
+			HttpContext.Current.Response.AddHeader( "X-Jalsanix", "V2" );
+			HttpContext.Current.Response.BinaryWrite( se );
+			HttpContext.Current.Response.End();
+		}
+
+		private void ReadStateId( Page page )
+		{
+			if( this.stateIdText != null )
+			{
+				return;
+			}
+			bool fromGetRequest = false;
+			this.stateIdText = HttpContext.Current.Items[ "" ] as string;
+			if( this.stateIdText == null || this.stateIdText == string.Empty )
+			{
+				if( page.IsPostBack || HttpContext.Current.Request.HttpMethod == "" )
+				{
+					this.stateIdText = page.Request.Form[ "" ];
+				}
+				else if( HttpContext.Current.Request.HttpMethod == "" )
+				{
+					this.stateIdText = HttpContext.Current.Request.Headers[ "" ];
+					if( this.stateIdText == null || this.stateIdText == string.Empty )
+					{
+						this.stateIdText = HttpContext.Current.Request.QueryString[ "" ];
+					}
+					if( this.stateIdText == null || this.stateIdText == string.Empty )
+					{
+						HttpCookie cookie = HttpContext.Current.Request.Cookies[ "" ];
+						if( cookie != null )
+						{
+							this.stateIdText = cookie.Value;
+						}
+					}
+					fromGetRequest = true;
+				}
+			}
+
+			if( this.stateIdText != null && this.stateIdText != string.Empty )
+			{
+				try
+				{
+					this.previousStateId = ulong.Parse( this.stateIdText, NumberStyles.Integer, CultureInfo.InvariantCulture );
+					this.isFirstRequest = false;
+				}
+				catch( Exception )
+				{
+				}
+			}
+
+			if( fromGetRequest && !this.isFirstRequest )
+			{
+				WriteNoCacheHeaders();
+			}
+
+			if( HttpContext.Current.Session[ "" ] == null )
+			{
+				long ticks = DateTime.Now.Ticks;
+				HttpContext.Current.Session[ "" ] = ticks;
+				sessionGuard.Render( ticks, HttpContext.Current.Session.SessionID );
+			}
+			this.stateIdText = string.Empty;
+		}
+
+		private static void WriteNoCacheHeaders()
+		{
+			Random random = new Random();
+			HttpContext.Current.Response.AppendHeader( "", string.Format( CultureInfo.InvariantCulture, "", random.Next( 1111111, 9999999 ), DateTime.Now.Ticks ) );
+			HttpContext.Current.Response.AppendHeader( "", "" );
+			HttpContext.Current.Response.AppendHeader( "", "" );
+			HttpContext.Current.Response.AppendHeader( "", "" );
+		}
+
+		private System.Text.StringBuilder BuildResponse( Page page )
+		{
+			if( !PartialUpdatesEnabled || !canRenderPartially )
+			{
+				output.Replace( ScriptPlaceholder, BuildClientScript( null, GetRefreshInterval( page ) ) );
+				return output;
+			}
+
+			InsertAfterMarker();
+			int[] matchLengths;
+
+			if( isFirstRequest )
+			{
+				lastClientAddress = HttpContext.Current.Request.UserHostAddress;
+				System.Text.StringBuilder fullPage = new System.Text.StringBuilder( output.ToString() );
+				PrepareMarkup();
+				UncheckedPanel pageMap = new UncheckedPanel( output, panels );
+				pagePanel.aq = 0;
+				pagePanel.ar = pageMap.Render() - 1;
+				matchLengths = MeasureMatches( output, pageMap );
+				string script;
+				if( SendPageMap )
+				{
+					MarkNestedPanels( pagePanel );
+					script = BuildClientScript( pageMap, GetRefreshInterval( page ) );
+				}
+				else
+				{
+					script = BuildClientScript( null, GetRefreshInterval( page ) );
+				}
+				StringBuilder.LoadingPanel.Store( page, CacheSlotCount, stateId, pageMap, matchLengths, panels.Values, LoadingTypesSummary );
+				fullPage.Replace( ScriptPlaceholder, script );
+				return fullPage;
+			}
+
+			PrepareMarkup();
+			UncheckedPanel currentMap = new UncheckedPanel( output, panels );
+			pagePanel.aq = 0;
+			pagePanel.ar = currentMap.Render() - 1;
+			matchLengths = MeasureMatches( output, currentMap );
+			StringBuilder.LoadingPanel state = StringBuilder.LoadingPanel.Load( page, previousStateId, CacheSlotCount );
+			if( state.Regions == null )
+			{
+				state.Regions = new FormParser[] { new FormParser( "", 0, 0, false ) };
+			}
+			state.ApplyTo( panels );
+			UncheckedPanel previousMap = new UncheckedPanel( state.ContentMap );
+
+			if( !sessionGuard.ea( (long)HttpContext.Current.Session[ "" ], HttpContext.Current.Session.SessionID ) )
+			{
+				output.Length = 0;
+				output.Append( "" );
+				output.Append( "" );
+				output.Append( "" );
+				output.Append( "" );
+				output.Append( "" );
+				return output;
+			}
+
+			ResponsePacker packer = new ResponsePacker( previousMap.Render(), currentMap.Render() );
+			RequestCache changes = packer.Render();
+			StringBuilder.InternalPanel cursor = new StringBuilder.InternalPanel( state.Regions );
+			foreach( RequestParser change in changes )
+			{
+				if( change.Instance() > cursor.Position )
+				{
+					cursor.Skip( change.Instance() - cursor.Position );
+				}
+				switch( change.Render() )
+				{
+					case ResponseMode.Render:
+						cursor.Delete( change.RegisterAjaxUpdateScript() );
+						break;
+					case ResponseMode.OnPreRender:
+						cursor.Insert( change.RegisterAjaxUpdateScript() );
+						break;
+					case ResponseMode.GetTextWriterWrapper:
+						cursor.Replace( change.RegisterAjaxUpdateScript() );
+						break;
+				}
+			}
+
+			FormParser[] regions = cursor.Render( panels, state.HasChanged( matchLengths ) );
+			for( int i = 0; i < regions.Length; i++ )
+			{
+				for( int j = i + 1; j < regions.Length; j++ )
+				{
+					if( regions[ i ].am > regions[ j ].am )
+					{
+						FormParser swap = regions[ i ];
+						regions[ i ] = regions[ j ];
+						regions[ j ] = swap;
+					}
+				}
+			}
+
+			System.Text.StringBuilder result = new System.Text.StringBuilder();
+			result.Append( "" );
+			result.AppendFormat( "", previousMap.Render().Length, currentMap.Render().Length );
+			bool highlight = IsHighlightEnabled();
+			FormParser highlightRegion = null;
+			if( highlight )
+			{
+				int largest = int.MinValue;
+				foreach( FormParser region in regions )
+				{
+					CheckedPanel panel = (CheckedPanel)panels[ region.al ];
+					if( panel == null || !panel.ao )
+					{
+						continue;
+					}
+					int size = region.OnPreRender - region.am;
+					if( size > largest )
+					{
+						largest = size;
+						highlightRegion = region;
+					}
+				}
+				if( highlightRegion != null )
+				{
+					string name = highlightRegion.al;
+					if( name == "" )
+					{
+						name = "";
+					}
+					else if( name == "" )
+					{
+						name = "";
+					}
+					result.AppendFormat( "", name );
+				}
+			}
+
+			int oldPos = 0;
+			int newPos = 0;
+			int changeIndex = 0;
+			for( int regionIndex = 0; regionIndex < regions.Length; regionIndex++ )
+			{
+				FormParser region = regions[ regionIndex ];
+				CheckedPanel panel = (CheckedPanel)panels[ region.al ];
+				MarkNestedPanels( panel );
+				bool isHighlighted = highlight && object.ReferenceEquals( highlightRegion, region );
+
+				if( !region.RegisterAjaxUpdateScript )
+				{
+					if( oldPos < region.am )
+					{
+						newPos += region.am - oldPos;
+						result.AppendFormat( "", oldPos, region.am - 1 );
+						oldPos = region.am;
+					}
+					int start = newPos;
+					for( int i = panel.aq; i <= panel.ar; i++ )
+					{
+						result.Append( "" );
+						Match.Render( result, currentMap.du( i ) );
+						result.Append( '\n' );
+						newPos++;
+					}
+					oldPos = region.OnPreRender + 1;
+					if( isHighlighted )
+					{
+						result.AppendFormat( "", start, newPos - 1 );
+					}
+					continue;
+				}
+
+				for( ; changeIndex < changes.Count; changeIndex++ )
+				{
+					RequestParser change = changes.Render( changeIndex );
+					if( change.Instance() < region.am )
+					{
+						continue;
+					}
+					int changeEnd = change.Instance() + ( change.Render() == ResponseMode.OnPreRender ? -1 : 0 );
+					if( changeEnd > region.OnPreRender )
+					{
+						break;
+					}
+					if( oldPos < change.Instance() )
+					{
+						newPos += change.Instance() - oldPos;
+						result.AppendFormat( "", oldPos, change.Instance() - 1 );
+						if( isHighlighted )
+						{
+							result.AppendFormat( "", oldPos > region.am ? oldPos : region.am, change.Instance() - 1 );
+						}
+						oldPos = change.Instance();
+					}
+
+					switch( change.Render() )
+					{
+						case ResponseMode.Render:
+						{
+							int deleteStart = oldPos;
+							oldPos += change.RegisterAjaxUpdateScript();
+							if( isHighlighted )
+							{
+								bool inside = object.ReferenceEquals( state.FindInnermost( deleteStart, deleteStart, panels ), region );
+								int runStart = deleteStart;
+								for( int pos = deleteStart + 1; pos < oldPos; pos++ )
+								{
+									bool posInside = object.ReferenceEquals( state.FindInnermost( pos, pos, panels ), region );
+									if( posInside != inside )
+									{
+										result.AppendFormat( "", inside ? '!' : '_', runStart, pos - 1 );
+										runStart = pos;
+										inside = posInside;
+									}
+								}
+								result.AppendFormat( "", inside ? '!' : '_', runStart, oldPos - 1 );
+							}
+							break;
+						}
+						case ResponseMode.OnPreRender:
+						{
+							int insertStart = newPos;
+							newPos += change.RegisterAjaxUpdateScript();
+							for( int i = insertStart; i < newPos; i++ )
+							{
+								result.Append( "" );
+								Match.Render( result, currentMap.du( i ) );
+								result.Append( '\n' );
+							}
+							if( isHighlighted )
+							{
+								bool inside = object.ReferenceEquals( state.FindInnermost( oldPos, oldPos - 1, panels ), region );
+								result.AppendFormat( "", inside ? '!' : '_', insertStart, newPos - 1 );
+							}
+							break;
+						}
+						case ResponseMode.GetTextWriterWrapper:
+						{
+							int newStart = newPos;
+							int oldStart = oldPos;
+							newPos += change.RegisterAjaxUpdateScript();
+							oldPos += change.RegisterAjaxUpdateScript();
+							for( int i = newStart; i < newPos; i++ )
+							{
+								result.Append( "" );
+								Match.Render( result, currentMap.du( i ) );
+								result.Append( '\n' );
+							}
+							if( isHighlighted )
+							{
+								bool inside = object.ReferenceEquals( state.FindInnermost( oldStart, oldStart, panels ), region );
+								int runOld = oldStart;
+								int runNew = newStart;
+								for( int pos = oldStart + 1; pos < oldPos; pos++ )
+								{
+									bool posInside = object.ReferenceEquals( state.FindInnermost( pos, pos, panels ), region );
+									if( posInside != inside )
+									{
+										result.AppendFormat( "", inside ? '!' : '_', runOld, pos - 1 );
+										result.AppendFormat( "", inside ? '!' : '_', runNew, newStart + pos - 1 - oldStart );
+										runOld = pos;
+										runNew = newStart + pos - oldStart;
+										inside = posInside;
+									}
+								}
+								result.AppendFormat( "", inside ? '!' : '_', runOld, oldPos - 1 );
+								result.AppendFormat( "", inside ? '!' : '_', runNew, newPos - 1 );
+							}
+							break;
+						}
+					}
+				}
+
+				if( isHighlighted && oldPos <= region.OnPreRender )
+				{
+					result.AppendFormat( "", oldPos, region.OnPreRender );
+				}
+			}
+
+			if( oldPos < state.ContentMap.Length )
+			{
+				newPos += state.ContentMap.Length - oldPos;
+				result.AppendFormat( "", oldPos, state.ContentMap.Length );
+				oldPos = state.ContentMap.Length;
+			}
+
+			int sessionCount = page.Session.Count;
+			StringBuilder.LoadingPanel.Store( page, CacheSlotCount, stateId, currentMap, matchLengths, panels.Values, LoadingTypesSummary );
+			int expectedCount = changes.Count + page.Session.Count;
+
+			foreach( System.Collections.DictionaryEntry entry in hiddenValues )
+			{
+				result.Append( 's' );
+				result.Append( ' ' );
+				Match.Render( result, (string)entry.Key );
+				result.Append( ' ' );
+				Match.Render( result, (string)entry.Value );
+				result.Append( '\n' );
+			}
+
+			bool updateAll = true;
+			if( changes.Count > 0 )
+			{
+				if( regions != null )
+				{
+					sessionCount += changes.Count;
+					if( sessionCount != expectedCount )
+					{
+						foreach( FormParser region in regions )
+						{
+							region.am += region.OnPreRender - region.am;
+							region.OnPreRender += region.am;
+						}
+					}
+				}
+
+				if( regions.Length == 1 )
+				{
+					FormParser region = regions[ 0 ];
+					CheckedPanel panel = (CheckedPanel)panels[ region.al ];
+					if( panel.ao )
+					{
+						updateAll = false;
+						if( region.al == "" )
+						{
+							result.AppendFormat( "", bodyPanel.aq, bodyPanel.ar );
+							processor.Render( "", "", "", "", "" );
+							processor.Render( "", "", "", "", "" );
+						}
+						else if( region.al == "" )
+						{
+							if( state.ContentMap.Length == 0 )
+							{
+								result.Append( "" );
+								processor.Render( "", "", "", "", "" );
+								processor.Render( "", "", "", "", "" );
+							}
+							else if( state.HasChanged( matchLengths ) )
+							{
+								result.Append( "" );
+								processor.Render( "", "", "", "", "" );
+								processor.Render( "", "", "", "", "" );
+							}
+							else
+							{
+								result.Append( "" );
+								processor.Render( "", "", "", "", "" );
+								processor.Render( "", "", "", "", "" );
+							}
+						}
+						else
+						{
+							result.AppendFormat( "", panel.aq, panel.ar, panel.an );
+							processor.Render( "", "", "", "", "" );
+							processor.Render( "", "", "", "", "" );
+						}
+					}
+				}
+				else
+				{
+					bool first = true;
+					foreach( FormParser region in regions )
+					{
+						CheckedPanel panel = (CheckedPanel)panels[ region.al ];
+						if( !panel.ao )
+						{
+							continue;
+						}
+						if( first )
+						{
+							result.Append( "" );
+							first = false;
+							updateAll = false;
+						}
+						result.AppendFormat( "", panel.aq, panel.ar, panel.an );
+					}
+					if( !updateAll )
+					{
+						result.Append( "" );
+						processor.Render( "", "", "", "", "" );
+						processor.Render( "", "", "", "", "" );
+					}
+				}
+			}
+
+			if( updateAll )
+			{
+				result.Append( "" );
+				processor.Render( "", "", "", "", "" );
+				processor.Render( "", "", "", "", "" );
+			}
+
+			if( processor.db.Count > 0 )
+			{
+				result.Append( "" );
+				foreach( string script in processor.db.Values )
+				{
+					result.Append( "" );
+					Match.Render( result, script );
+					result.Append( "" );
+				}
+				result.Append( "" );
+			}
+			else
+			{
+				result.Append( "" );
+			}
+
+			if( state.LoadingTypes != LoadingTypesSummary )
+			{
+				result.Append( "" );
+				result.Append( LoadingTypesSummary );
+				result.Append( '\n' );
+			}
+
+			if( processor.dc.Count > 0 && highlight )
+			{
+				foreach( Processor.UpdateablePanel item in processor.dc.Values )
+				{
+					result.Append( "" );
+					Match.Render( result, item.Render );
+					result.Append( ' ' );
+					Match.Render( result, item.SetFocus );
+					result.Append( ' ' );
+					Match.Render( result, item.AppendFormat );
+					result.Append( ' ' );
+					Match.Render( result, item.Format );
+					result.Append( '\n' );
+				}
+			}
+
+			result.AppendFormat( "", stateId );
+			if( lastClientAddress != HttpContext.Current.Request.UserHostAddress )
+			{
+				result.Remove( 0, result.Length );
+				string[] lines = new string[] { "", "", "", "", "", "", "", "", "", "", "" };
+				foreach( string line in lines )
+				{
+					result.Append( line );
+				}
+			}
+			result.Append( "" );
+			return result;
+		}
+
+		private partial class InternalPanel
+		{
+			private FormParser[] regions;
+			private int[] regionOffsets;
+			private int regionIndex;
+			private int position;
+
+			public int Position
+			{
+				get { return position; }
+			}
+
+			public InternalPanel( FormParser[] regions )
+			{
+				this.regions = regions;
+				regionOffsets = new int[ regions.Length ];
+			}
+
+			public void Skip( int count )
+			{
+				position += count;
+			}
+
+			public StringBuilder.UpdateablePanel Insert( int count )
+			{
+				return Render( position, 0 );
+			}
+
+			public StringBuilder.UpdateablePanel Delete( int count )
+			{
+				StringBuilder.UpdateablePanel result = Render( position, count );
+				position += count;
+				return result;
+			}
+
+			public StringBuilder.UpdateablePanel Replace( int count )
+			{
+				StringBuilder.UpdateablePanel result = Render( position, count );
+				position += count;
+				return result;
+			}
+		}
+
+		[Serializable]
+		private class LoadingPanel
+		{
+			public ulong StateId;
+			public int[] ContentMap;
+			public FormParser[] Regions;
+			public int[] MatchLengths;
+			public string LoadingTypes;
+
+			private static readonly Random random = new Random();
+
+			public LoadingPanel( ulong stateId, int[] contentMap, int[] matchLengths, System.Collections.ICollection panels, string loadingTypes )
+			{
+				StateId = stateId;
+				if( contentMap == null )
+				{
+					ContentMap = new int[0];
+				}
+				else
+				{
+					ContentMap = contentMap;
+				}
+				if( matchLengths == null )
+				{
+					MatchLengths = new int[0];
+				}
+				else
+				{
+					MatchLengths = matchLengths;
+				}
+				if( loadingTypes == null )
+				{
+					LoadingTypes = "";
+				}
+				else
+				{
+					LoadingTypes = loadingTypes;
+				}
+				if( panels == null )
+				{
+					Regions = null;
+					return;
+				}
+				Regions = new FormParser[ panels.Count ];
+				int index = 0;
+				foreach( CheckedPanel panel in panels )
+				{
+					Regions[ index++ ] = FormParser.Render( panel );
+				}
+			}
+
+			public static ulong CreateStateId( ulong previousId, uint slotCount )
+			{
+				ulong ticks = (ulong)DateTime.Now.Ticks;
+				ulong randomPart = (ulong)random.Next( 1, int.MaxValue - (int)slotCount );
+				ulong id = ticks << 32 | randomPart;
+				if( id % slotCount == previousId % slotCount )
+				{
+					id++;
+				}
+				return id;
+			}
+
+			internal bool HasChanged( int[] lengths )
+			{
+				if( MatchLengths.Length != lengths.Length )
+				{
+					return true;
+				}
+				for( int i = 0; i < lengths.Length; i++ )
+				{
+					if( lengths[ i ] != MatchLengths[ i ] )
+					{
+						return true;
+					}
+				}
+				return false;
+			}
+
+			public static void Store( Page page, uint slotCount, ulong stateId, UncheckedPanel map, int[] matchLengths, System.Collections.ICollection panels, string loadingTypes )
+			{
+				int slot = (int)( stateId % slotCount );
+				StringBuilder.LoadingPanel state = new StringBuilder.LoadingPanel( stateId, map.Render(), matchLengths, panels, loadingTypes );
+				StringBuilder.stateCache.Render( "" + slot.ToString( CultureInfo.InvariantCulture ), state );
+			}
+
+			public static StringBuilder.LoadingPanel Load( Page page, ulong stateId, uint slotCount )
+			{
+				StringBuilder.LoadingPanel state = null;
+				if( stateId != 0 )
+				{
+					int slot = (int)( stateId % slotCount );
+					state = (StringBuilder.LoadingPanel)StringBuilder.stateCache.Render( "" + slot.ToString( CultureInfo.InvariantCulture ) );
+					if( state != null && state.StateId != stateId )
+					{
+						state = null;
+					}
+				}
+				if( state == null )
+				{
+					state = new StringBuilder.LoadingPanel( stateId, null, null, null, null );
+				}
+				return state;
+			}
+
+			public FormParser FindInnermost( int start, int end, System.Collections.Hashtable panels )
+			{
+				FormParser best = null;
+				int bestSize = int.MaxValue;
+				foreach( FormParser region in Regions )
+				{
+					if( panels[ region.al ] == null )
+					{
+						continue;
+					}
+					int size = region.OnPreRender - region.am;
+					if( region.am > start )
+					{
+						continue;
+					}
+					if( end > region.OnPreRender )
+					{
+						continue;
+					}
+					if( bestSize <= size )
+					{
+						continue;
+					}
+					bestSize = size;
+					best = region;
+				}
+				return best;
+			}
+
+			internal void ApplyTo( System.Collections.Hashtable panels )
+			{
+				foreach( FormParser region in Regions )
+				{
+					object panel = panels[ region.al ];
+					if( panel != null )
+					{
+						((CheckedPanel)panel).SetFocus = region.RegisterAjaxUpdateScript;
+					}
+				}
+			}
+		}
+
+		private enum UpdateablePanel
+		{
+			RegisterAjaxUpdateScript = 0,
+			SetFocus = 1,
+			AppendFormat = 2,
+		}
+	}
+}
