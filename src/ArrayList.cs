@@ -52,7 +52,7 @@ namespace Jalsanix {
 						if (Array.IndexOf(allowedKeys, key) >= 0) {
 							continue;
 						}
-						if (Array.IndexOf(Processor.di, key) >= 0) {
+						if (Array.IndexOf(Processor.panelKeys, key) >= 0) {
 							continue;
 						}
 						throw new ConfigurationException(Module.a("", 10) + key);
@@ -75,7 +75,7 @@ namespace Jalsanix {
 			return Render(HttpContext.Current);
 		}
 
-		internal static byte[] Render(DESCryptoServiceProvider provider) {
+		internal static byte[] Render(System.Security.Cryptography.DESCryptoServiceProvider provider) {
 			byte[] result = null;
 			provider.Key = FilteredPanel.OnPreRender();
 			using (ICryptoTransform decryptor = provider.CreateDecryptor()) {
@@ -107,7 +107,7 @@ namespace Jalsanix {
 								throw new ApplicationException(Module.a("", 7));
 							}
 							if (!(bool)Processor.Render(Processor.InternalPanel.get_FallBackTimeout, (string)null, (IDictionary)null)) {
-								Regex headerRegex = new Regex(Module.a("", 7), RegexOptions.Singleline | RegexOptions.CultureInvariant);
+								System.Text.RegularExpressions.Regex headerRegex = new System.Text.RegularExpressions.Regex(Module.a("", 7), RegexOptions.Singleline | RegexOptions.CultureInvariant);
 								System.Text.RegularExpressions.Match header = headerRegex.Match(script);
 								if (header == null || !header.Success) {
 									throw new ApplicationException(Module.a("", 7));
@@ -117,9 +117,9 @@ namespace Jalsanix {
 									throw new ApplicationException(Module.a("", 7));
 								}
 								script = script.Remove(header.Index, header.Length);
-								Regex markerRegex = new Regex(marker + Module.a("", 7), RegexOptions.Singleline);
+								System.Text.RegularExpressions.Regex markerRegex = new System.Text.RegularExpressions.Regex(marker + Module.a("", 7), RegexOptions.Singleline);
 								script = markerRegex.Replace(script, "");
-								Regex cleanupRegex = new Regex(Module.a("", 7), RegexOptions.Singleline | RegexOptions.CultureInvariant);
+								System.Text.RegularExpressions.Regex cleanupRegex = new System.Text.RegularExpressions.Regex(Module.a("", 7), RegexOptions.Singleline | RegexOptions.CultureInvariant);
 								script = cleanupRegex.Replace(script, "");
 								if (script.IndexOf(marker) >= 0) {
 									throw new ApplicationException(Module.a("", 7) + script.Substring(script.IndexOf(marker), 50));

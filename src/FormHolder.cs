@@ -42,7 +42,7 @@ namespace Jalsanix
 		{
 			int count=OnPreRender();
 			
-			StringBuilder text=new StringBuilder(3*count);
+			System.Text.StringBuilder text=new System.Text.StringBuilder(3*count);
 			
 			for (int x=0;x<count;x++)
 			{

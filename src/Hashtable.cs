@@ -294,8 +294,8 @@ namespace Jalsanix {
             }
         }
     }
-    internal class HtmlTextWriter : Stream {
-        public HtmlTextWriter(Stream stream) {
+    internal class HtmlStream : Stream {
+        public HtmlStream(Stream stream) {
             target = stream;
             buffer = new MemoryStream();
         }

@@ -28,8 +28,8 @@ namespace Jalsanix
 
 		public override string ToString(){
 			int count = Length;
-			StringBuilder stringBuilder =
-			new StringBuilder(3 * count);
+			System.Text.StringBuilder stringBuilder =
+			new System.Text.StringBuilder(3 * count);
 			for(int i = 0;i < count;i++){
 				stringBuilder.AppendFormat(Module.a("<head>", 14),
 				values[offset + i]);

@@ -31,7 +31,7 @@ namespace Jalsanix
 			LoadingType l = this.JalsanixLoading;
 			if (l != LoadingType.None)
 			{
-				writer.AddAttribute(RenderApi.JalsanixLoading, l.ToString());
+				writer.AddAttribute(RenderApi.JalsanixLoading, RenderApi.LoadingValues[(int)l]);
 			}
 
 			base.AddAttributesToRender(writer);

@@ -147,7 +147,7 @@ namespace Jalsanix
 
 		public static bool Init(HttpApplication httpApplication)
 		{
-			ArrayList.ep(httpApplication);
+			ArrayList.Initialize(httpApplication);
 			
 			return ArrayList.Render();
 		}
@@ -296,7 +296,7 @@ namespace Jalsanix
 		[Browsable(false)]
 		public string Content
 		{
-			get { return content.Instance(); }
+			get { return content.Instance; }
 		}
 
 		public void RemoveSubstring(int startIndex, int count)

@@ -19,7 +19,7 @@ namespace Jalsanix
 
 		public RequestCache Render()
 		{
-			ArrayList matches=new ArrayList();
+			System.Collections.ArrayList matches=new System.Collections.ArrayList();
 
 			FormHolder source=new FormHolder(RegisterAjaxUpdateScript);
 			FormHolder target=new FormHolder(SetFocus);
@@ -32,7 +32,7 @@ namespace Jalsanix
 
 		public int[] dw()
 		{
-			ArrayList common=new ArrayList();
+			System.Collections.ArrayList common=new System.Collections.ArrayList();
 			OnPreRender(new FormHolder(RegisterAjaxUpdateScript),new FormHolder(SetFocus),common);
 			
 			return (int[])common.ToArray(typeof(int));
@@ -255,7 +255,7 @@ namespace Jalsanix
 			return -1;
 		}
 		
-		private void OnPreRender(FormHolder source,FormHolder target, ArrayList common)
+		private void OnPreRender(FormHolder source,FormHolder target, System.Collections.ArrayList common)
 		{
 			if (source.OnPreRender()<=0 || target.OnPreRender()<=0)
 			{
@@ -297,7 +297,7 @@ namespace Jalsanix
 			}
 		}
 
-		private RequestCache Render(int sourceLength, int targetLength, ArrayList matches)
+		private RequestCache Render(int sourceLength, int targetLength, System.Collections.ArrayList matches)
 		{
 			RequestCache cache=new RequestCache();
 			

@@ -9,6 +9,8 @@ namespace Jalsanix
 	internal partial class StringBuilder
 	{
 		private static readonly string ScriptPlaceholder;
+		// Neutral keys of the page and body panels (README, "Hidden strings"); no element id can take them.
+		private const string PageKey = "#page", BodyKey = "#body";
 		private static readonly System.Text.RegularExpressions.Regex HeaderRegex;
 		private static readonly System.Text.RegularExpressions.Regex TitleRegex;
 		private static readonly System.Text.RegularExpressions.Regex RemovableTagRegex;
@@ -35,7 +37,7 @@ namespace Jalsanix
 
 		static StringBuilder()
 		{
-			ScriptPlaceholder = "";
+			ScriptPlaceholder = "<!--Jalsanix.ScriptPlaceholder-->";
 			HeaderRegex = new System.Text.RegularExpressions.Regex( "", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.Singleline );
 			TitleRegex = new System.Text.RegularExpressions.Regex( "", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.Singleline );
 			RemovableTagRegex = new System.Text.RegularExpressions.Regex( "", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.Singleline );
@@ -56,11 +58,11 @@ namespace Jalsanix
 			{
 				return;
 			}
-			if( page.IsClientScriptBlockRegistered( ArrayList.dk ) )
+			if( page.IsClientScriptBlockRegistered( ArrayList.CoreScriptPath ) )
 			{
 				return;
 			}
-			page.RegisterClientScriptBlock( ArrayList.dk, ScriptPlaceholder + string.Format( CultureInfo.InvariantCulture, "", ArrayList.dk ) );
+			page.RegisterClientScriptBlock( ArrayList.CoreScriptPath, ScriptPlaceholder + string.Format( CultureInfo.InvariantCulture, "", ArrayList.CoreScriptPath ) );
 		}
 
 		private static int GetRefreshInterval( Page page )
@@ -75,7 +77,7 @@ namespace Jalsanix
 			object[] args = new object[ 10 ];
 			args[ 0 ] = PartialUpdatesEnabled ? "" : "";
 			args[ 1 ] = TimeoutSeconds * 1000;
-			args[ 2 ] = MessageText.Replace( "", "" );
+			args[ 2 ] = MessageText.Replace( "\0", "\0" );
 			args[ 3 ] = AlternateMode ? "" : "";
 			args[ 4 ] = refreshInterval;
 			args[ 5 ] = (int)SessionExpiration;
@@ -92,7 +94,7 @@ namespace Jalsanix
 			else
 			{
 				script.Append( "" );
-				for( int i = 0; i < map.Render(); i++ )
+				for( int i = 0; i < map.PanelCount; i++ )
 				{
 					script.Append( '"' );
 					Match.Render( script, map.du( i ) );
@@ -170,7 +172,7 @@ namespace Jalsanix
 
 		private string GetClientPrefix()
 		{
-			string prefix = processor.de;
+			string prefix = processor.setFocus;
 			if( prefix == null )
 			{
 				return string.Empty;
@@ -341,16 +343,16 @@ namespace Jalsanix
 
 		private void CollectPanelsAndFields()
 		{
-			pagePanel = new CheckedPanel( "", int.MinValue, true, LoadingType.None, 0 );
+			pagePanel = new CheckedPanel( PageKey, int.MinValue, true, LoadingType.None, 0 );
 			pagePanel.Instance = output.Length - 1;
-			panels.Add( "", pagePanel );
+			panels.Add( PageKey, pagePanel );
 			string text = output.ToString();
 			System.Text.RegularExpressions.Match match = Match.dr.Match( text );
 			if( match.Success )
 			{
-				bodyPanel = new CheckedPanel( "", int.MinValue, true, LoadingType.None, match.Index + match.Length - 1 );
-				panels.Add( "", bodyPanel );
-				match = Match.OnPreRender.Match( text );
+				bodyPanel = new CheckedPanel( BodyKey, int.MinValue, true, LoadingType.None, match.Index + match.Length - 1 );
+				panels.Add( BodyKey, bodyPanel );
+				match = Match.BodyEnd.Match( text );
 				bodyPanel.Instance = match.Index;
 			}
 			System.Text.RegularExpressions.MatchCollection matches = Match.GetTextWriterWrapper.Matches( text );
@@ -644,7 +646,7 @@ namespace Jalsanix
 				PrepareMarkup();
 				UncheckedPanel pageMap = new UncheckedPanel( output, panels );
 				pagePanel.aq = 0;
-				pagePanel.ar = pageMap.Render() - 1;
+				pagePanel.ar = pageMap.PanelCount - 1;
 				matchLengths = MeasureMatches( output, pageMap );
 				string script;
 				if( SendPageMap )
@@ -664,12 +666,12 @@ namespace Jalsanix
 			PrepareMarkup();
 			UncheckedPanel currentMap = new UncheckedPanel( output, panels );
 			pagePanel.aq = 0;
-			pagePanel.ar = currentMap.Render() - 1;
+			pagePanel.ar = currentMap.PanelCount - 1;
 			matchLengths = MeasureMatches( output, currentMap );
 			StringBuilder.LoadingPanel state = StringBuilder.LoadingPanel.Load( page, previousStateId, CacheSlotCount );
 			if( state.Regions == null )
 			{
-				state.Regions = new FormParser[] { new FormParser( "", 0, 0, false ) };
+				state.Regions = new FormParser[] { new FormParser( PageKey, 0, 0, false ) };
 			}
 			state.ApplyTo( panels );
 			UncheckedPanel previousMap = new UncheckedPanel( state.ContentMap );
@@ -944,13 +946,13 @@ namespace Jalsanix
 					if( panel.ao )
 					{
 						updateAll = false;
-						if( region.al == "" )
+						if( region.al == BodyKey )
 						{
 							result.AppendFormat( "", bodyPanel.aq, bodyPanel.ar );
 							processor.Render( "", "", "", "", "" );
 							processor.Render( "", "", "", "", "" );
 						}
-						else if( region.al == "" )
+						else if( region.al == PageKey )
 						{
 							if( state.ContentMap.Length == 0 )
 							{
@@ -1013,10 +1015,10 @@ namespace Jalsanix
 				processor.Render( "", "", "", "", "" );
 			}
 
-			if( processor.db.Count > 0 )
+			if( processor.preRegisteredScripts.Count > 0 )
 			{
 				result.Append( "" );
-				foreach( string script in processor.db.Values )
+				foreach( string script in processor.preRegisteredScripts.Values )
 				{
 					result.Append( "" );
 					Match.Render( result, script );
@@ -1036,9 +1038,9 @@ namespace Jalsanix
 				result.Append( '\n' );
 			}
 
-			if( processor.dc.Count > 0 && highlight )
+			if( processor.postRegisteredScripts.Count > 0 && highlight )
 			{
-				foreach( Processor.UpdateablePanel item in processor.dc.Values )
+				foreach( Processor.UpdateablePanel item in processor.postRegisteredScripts.Values )
 				{
 					result.Append( "" );
 					Match.Render( result, item.Render );

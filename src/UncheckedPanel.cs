@@ -13,30 +13,30 @@ namespace Jalsanix{
 	/// Returns the nearest position after panelIndex that is a panel end or a panel start plus one,
 	/// or int.MaxValue when none lies ahead, so chunk cuts land on panel borders.
 	/// </summary>
-	private static int getMaxPanelLength(Hashtable panelsTable, int panelIndex){
+	private static int getMaxPanelLength(System.Collections.Hashtable panelsTable, int panelIndex){
 		int nearestDistance = int.MaxValue;
 		int result = int.MaxValue;
 		foreach(CheckedPanel panel in panelsTable.Values){
-			int distance = panel.endIndex - panelIndex;
+			int distance = panel.Instance - panelIndex;
 			if(distance <= 0)
 				continue;
 			if(distance < nearestDistance){
 				nearestDistance = distance;
-				result = panel.endIndex;
+				result = panel.Instance;
 			}
-			distance = panel.startIndex + 1 - panelIndex;
+			distance = panel.GetTextWriterWrapper + 1 - panelIndex;
 			if(distance > 0 && distance < nearestDistance){
 				nearestDistance = distance;
-				result = panel.startIndex + 1;
+				result = panel.GetTextWriterWrapper + 1;
 			}
 		}
 		return result;
 	}
 	
-	public UncheckedPanel(StringBuilder mainBody, Hashtable ajaxContents){
+	public UncheckedPanel(System.Text.StringBuilder mainBody, System.Collections.Hashtable ajaxContents){
 		body = mainBody;
-		ArrayList offsetsArrayListTmp = new ArrayList();
-		ArrayList pannelsArrayListTmp = new ArrayList();
+		System.Collections.ArrayList offsetsArrayListTmp = new System.Collections.ArrayList();
+		System.Collections.ArrayList pannelsArrayListTmp = new System.Collections.ArrayList();
 		ajaxPanelsCount = 0;
 		int bodyLength = mainBody.Length;
 		int lastPanelStart = 0;
@@ -96,11 +96,11 @@ namespace Jalsanix{
 			pannelsArrayListTmp.CopyTo(internalPanelsArray);
 	// Associates the AjaxPannels in our collection with their right positions.
 foreach(CheckedPanel ajaxPanel in ajaxContents.Values){
-			int result = FindPanel(ajaxPanel.startIndex);
-			ajaxPanel.begin = result + 1;
-			result = FindPanel(ajaxPanel.endIndex);
-			ajaxPanel.end = result - 1;
-				if(ajaxPanel.begin > ajaxPanel.end)
+			int result = FindPanel(ajaxPanel.GetTextWriterWrapper);
+			ajaxPanel.aq = result + 1;
+			result = FindPanel(ajaxPanel.Instance);
+			ajaxPanel.ar = result - 1;
+				if(ajaxPanel.aq > ajaxPanel.ar)
 					throw new ApplicationException();
 		}
 	}
@@ -108,6 +108,10 @@ foreach(CheckedPanel ajaxPanel in ajaxContents.Values){
 	public int[] OffsetsArray{
 		get{ return offsetsArray; }
 	}
+
+	public int[] Render(){ return offsetsArray; }
+	public int Render(int index){ return FindPanel(index); }
+	public string du(int panelIndex){ return GetPanelByIndex(panelIndex); }
 
 	public int PanelCount{
 		get{ return ajaxPanelsCount; }
@@ -134,6 +138,6 @@ foreach(CheckedPanel ajaxPanel in ajaxContents.Values){
 private InternalPanel[] internalPanelsArray;
 
 private int ajaxPanelsCount;
-		private StringBuilder body;
+		private System.Text.StringBuilder body;
 }
 }
