@@ -176,6 +176,7 @@ namespace Jalsanix
 				throw new HttpException("Jalsanix can not handle the page on postback");
 
 			this.content.GetTextWriterWrapper(Page);
+			Hashtable.GetTextWriterWrapper(Page, this);
 			if (ForceFocusScript)
 			{
 				if (loadingPanel == null)

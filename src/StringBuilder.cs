@@ -504,7 +504,6 @@ namespace Jalsanix
 		{
 			HtmlTextWriter pageWriter = null;
 			Page page = (Page)control;
-			Hashtable.GetTextWriterWrapper( page, processor );
 
 			this.output = new System.Text.StringBuilder();
 
