@@ -1,5 +1,3 @@
-using System;
-
 namespace Jalsanix
 {
 	internal partial class ResponsePacker
