@@ -48,6 +48,19 @@ namespace Jalsanix.Tests
 		}
 
 		[Fact]
+		public void AnswerCarriesThePagesScriptsFocusAndContentEdits()
+		{
+			using (Browser browser = new Browser())
+			{
+				browser.Get(Sites.Site + "Answer.aspx");
+				string answer = Uri.UnescapeDataString(browser.Post(Sites.Site + "Answer.aspx", "Name", "Ada", "", browser.StateId));
+				Assert.Contains("<span id=\"Result\">Answer for you: thanks Ada</span>", answer);
+				Assert.Contains("greet('Ada')", answer);
+				Assert.Contains("aux.setFocus('Name')", answer);
+			}
+		}
+
+		[Fact]
 		public void WithoutApplicationInitThePageFails()
 		{
 			using (Browser browser = new Browser())
