@@ -16,9 +16,9 @@ namespace Jalsanix {
 		private static readonly object applicationMarker = new object();
 		private static readonly string applicationKey = Module.a("", 13);
 		private static string validatedConfig = null;
-		private static string updateScript = null;
+		private static volatile string updateScript = null;
 		private static string updateScriptTag = null;
-		private static string coreScript = null;
+		private static volatile string coreScript = null;
 		private static string coreScriptTag = null;
 		private static byte[] updateScriptCompressed = null;
 		private static string updateScriptCompressedTag = null;
@@ -122,17 +122,17 @@ namespace Jalsanix {
 								System.Text.RegularExpressions.Regex cleanupRegex = new System.Text.RegularExpressions.Regex(Module.a("", 7), RegexOptions.Singleline | RegexOptions.CultureInvariant);
 								script = cleanupRegex.Replace(script, "");
 								if (script.IndexOf(marker) >= 0) {
-									throw new ApplicationException(Module.a("", 7) + script.Substring(script.IndexOf(marker), 50));
+									throw new ApplicationException(Module.a("", 7) + script.Substring(script.IndexOf(marker), Math.Min(50, script.Length - script.IndexOf(marker))));
 								}
 								if (script.IndexOf(Module.a("", 7)) >= 0) {
-									throw new ApplicationException(Module.a("", 7) + script.Substring(script.IndexOf(Module.a("", 7)), 50));
+									throw new ApplicationException(Module.a("", 7) + script.Substring(script.IndexOf(Module.a("", 7)), Math.Min(50, script.Length - script.IndexOf(Module.a("", 7)))));
 								}
 							}
-							coreScript = script;
 							coreScriptCompressed = StringBuilder.Render(Encoding.ASCII.GetBytes(script));
 							string version = script.GetHashCode().ToString() + Module.a("", 7) + script.Length.ToString();
 							coreScriptTag = "\"" + Module.a("", 7) + version + "\"";
 							coreScriptCompressedTag = "\"" + Module.a("", 7) + version + "\"";
+							coreScript = script;
 						}
 					}
 				}
@@ -167,11 +167,11 @@ namespace Jalsanix {
 									script = reader.ReadToEnd();
 								}
 							}
-							updateScript = script;
 							updateScriptCompressed = StringBuilder.Render(Encoding.ASCII.GetBytes(script));
 							string version = script.GetHashCode().ToString() + Module.a("", 7) + script.Length.ToString();
 							updateScriptTag = "\"" + Module.a("", 7) + version + "\"";
 							updateScriptCompressedTag = "\"" + Module.a("", 7) + version + "\"";
+							updateScript = script;
 						}
 					}
 				}
