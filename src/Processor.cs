@@ -704,7 +704,7 @@ namespace Jalsanix
 						inputLength += readLength;
 					}
 				}
-				while (readLength >= bytes.Length);
+				while (readLength > 0);
 				inputBytes = inflatedMemoryStream.ToArray();
 			}
 		}

@@ -79,6 +79,27 @@ namespace Jalsanix.Tests
 			Assert.Equal(2, panel.ar);
 		}
 
+		// A stream that hands its data out in short reads, as the Stream contract allows.
+		private sealed class ShortReads : System.IO.MemoryStream
+		{
+			public ShortReads(byte[] data) : base(data) { }
+
+			public override int Read(byte[] buffer, int offset, int count)
+			{
+				return base.Read(buffer, offset, Math.Min(count, 1000));
+			}
+		}
+
+		[Fact]
+		public void InflatedViewStateIsReadToTheEndOfItsStream()
+		{
+			byte[] data = Enumerable.Range(0, 40000).Select(i => (byte)i).ToArray();
+			object[] arguments = { new ShortReads(data), null, 0 };
+			typeof(Processor).GetMethod("GetInflatedBytes", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, arguments);
+			Assert.Equal(data, (byte[])arguments[1]);
+			Assert.Equal(data.Length, (int)arguments[2]);
+		}
+
 		// Regions of the stored page: the page 0..20, A 4..12 and B 6..8 inside A.
 		private static readonly FormParser[] Regions =
 		{
