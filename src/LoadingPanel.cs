@@ -168,7 +168,7 @@ namespace Jalsanix
 
 					if(position >= nextBoundary)
 					{
-						nextBoundary = NextBoundary(panels, position + 1);
+						nextBoundary = NextBoundary(panels, position);
 					}
 
 					lineStart = position;

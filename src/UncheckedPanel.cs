@@ -67,7 +67,7 @@ namespace Jalsanix{
 				offsetsArrayListTmp.Add(offsetsArrayHashCode);
 				ajaxPanelsCount++;
 				if(pos >= panelMaxAllowedLenght)
-					panelMaxAllowedLenght = getMaxPanelLength(ajaxContents, pos + 1);
+					panelMaxAllowedLenght = getMaxPanelLength(ajaxContents, pos);
 				lastPanelStart = pos;
 				offsetsArrayHashCode = 5381;
 				newLineBreak = false;

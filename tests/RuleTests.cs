@@ -77,6 +77,12 @@ namespace Jalsanix.Tests
 			Assert.Equal(new[] { "<p>\n", "<div id=\"P\">", "\nline\n", "</div>\n", new string('x', 64), new string('x', 6) }, lines);
 			Assert.Equal(2, panel.aq);
 			Assert.Equal(2, panel.ar);
+
+			body = "<div id=\"Q\">x</div>";
+			panel = new CheckedPanel("Q", 1, true, LoadingType.None, body.IndexOf("\">") + 1, body.IndexOf("</div>"));
+			map = new UncheckedPanel(new System.Text.StringBuilder(body), new Hashtable { { "Q", panel } });
+			Assert.Equal("x", map.GetPanelByIndex(panel.aq));
+			Assert.Equal(panel.aq, panel.ar);
 		}
 
 		// A stream that hands its data out in short reads, as the Stream contract allows.
