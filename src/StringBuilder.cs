@@ -521,6 +521,7 @@ namespace Jalsanix
 				else
 				{
 					canRenderPartially = false;
+					pageWriter = Page.CreateHtmlTextWriterFromType( str, writerType );
 				}
 				page.SetRenderMethodDelegate( null );
 				page.RenderControl( pageWriter );

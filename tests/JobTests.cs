@@ -37,6 +37,7 @@ namespace Jalsanix.Tests
 		{
 			using (Browser browser = new Browser())
 			{
+				Assert.Contains("<span id=\"Result\">Waiting</span>", browser.Get(Sites.Site + "Init.aspx?writer=site"));
 				browser.Get(Sites.Site + "Init.aspx");
 				string page = browser.Post(Sites.Site + "Init.aspx", "Post", "Post");
 				Assert.Contains("<span id=\"Result\">Posted</span>", page);

@@ -5,6 +5,19 @@
 		Jalsanix.Processor.Init(this, Timer_Elapsed);
 	}
 
+	// A site's own writer: the page renders through it when asked for.
+	public class SiteWriter : HtmlTextWriter
+	{
+		public SiteWriter(System.IO.TextWriter writer) : base(writer)
+		{
+		}
+	}
+
+	protected override HtmlTextWriter CreateHtmlTextWriter(System.IO.TextWriter writer)
+	{
+		return Request.QueryString["writer"] == "site" ? new SiteWriter(writer) : base.CreateHtmlTextWriter(writer);
+	}
+
 	protected void Timer_Elapsed(object sender, EventArgs e)
 	{
 		Result.Text = "Timer elapsed";
