@@ -52,6 +52,10 @@ namespace Jalsanix
 
 		public double dx()
 		{
+			if (RegisterAjaxUpdateScript.Length+SetFocus.Length==0)
+			{
+				return 1.0;
+			}
 			return 2.0*OnPreRender()/(RegisterAjaxUpdateScript.Length+SetFocus.Length);
 		}
 

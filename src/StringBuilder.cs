@@ -1165,7 +1165,11 @@ namespace Jalsanix
 			public static ulong CreateStateId( ulong previousId, uint slotCount )
 			{
 				ulong ticks = (ulong)DateTime.Now.Ticks;
-				ulong randomPart = (ulong)random.Next( 1, int.MaxValue - (int)slotCount );
+				ulong randomPart;
+				lock( random )
+				{
+					randomPart = (ulong)random.Next( 1, int.MaxValue - (int)slotCount );
+				}
 				ulong id = ticks << 32 | randomPart;
 				if( id % slotCount == previousId % slotCount )
 				{
