@@ -5,57 +5,57 @@ namespace Jalsanix
 {
 	internal class CheckedPanel
 	{
-		public string an;
-		public int RegisterAjaxUpdateScript;
-		public bool ao;
-		public bool SetFocus;
-		public LoadingType ap;
-		public int aq;
-		public int ar;
-		public int GetTextWriterWrapper;
-		public int Instance;
+		public string id;
+		public int depth;
+		public bool updateable;
+		public bool sent;
+		public LoadingType loadingType;
+		public int begin;
+		public int end;
+		public int startIndex;
+		public int endIndex;
 		
-		public CheckedPanel(string id, int value, bool flag, LoadingType loadingType, int position) : this(id,value,flag,loadingType,position,position)
+		public CheckedPanel(string id, int depth, bool updateable, LoadingType loadingType, int position) : this(id,depth,updateable,loadingType,position,position)
 		{
 		}
 		
-		public CheckedPanel(string id, int value, bool flag, LoadingType loadingType, int startPosition, int endPosition)
+		public CheckedPanel(string id, int depth, bool updateable, LoadingType loadingType, int startPosition, int endPosition)
 		{
-			an=id;
-			ao=flag;
-			ap=loadingType;
-			GetTextWriterWrapper=startPosition;
-			Instance=endPosition;
+			this.id=id;
+			this.updateable=updateable;
+			this.loadingType=loadingType;
+			startIndex=startPosition;
+			endIndex=endPosition;
 			
-			RegisterAjaxUpdateScript=value;
+			this.depth=depth;
 
-			SetFocus=false;
+			sent=false;
 		}
 
-		public void Render(int position, int count)
+		public void OnRemove(int position, int count)
 		{
 			int limit=position + count;
 
-			if (GetTextWriterWrapper >= limit)
+			if (startIndex >= limit)
 			{
-				GetTextWriterWrapper-=count;
+				startIndex-=count;
 			}
-			if (Instance >= limit)
+			if (endIndex >= limit)
 			{
-				Instance-=count;
+				endIndex-=count;
 			}
 		}
 		
-		public void OnPreRender(int position, int count)
+		public void OnInsert(int position, int count)
 		{
-			if (Instance >= position)
+			if (endIndex >= position)
 			{
-				Instance+=count;
+				endIndex+=count;
 			}
 					 
-			if (GetTextWriterWrapper >= position)
+			if (startIndex >= position)
 			{
-				GetTextWriterWrapper+=count;
+				startIndex+=count;
 			}
 		}
 	}

@@ -5,30 +5,30 @@ namespace Jalsanix
 	[Serializable]
 	internal class FormParser
 	{
-		public string al;
-		public int am;
-		public int OnPreRender;
-		public bool RegisterAjaxUpdateScript;
+		public string id;
+		public int begin;
+		public int end;
+		public bool sent;
 		
 		public FormParser()
 		{
 		}
 
-		public FormParser(string id, int first, int second, bool flag)
+		public FormParser(string id, int begin, int end, bool sent)
 		{
-			al=id;
-			am=first;
-			OnPreRender=second;
-			RegisterAjaxUpdateScript=flag;
+			this.id=id;
+			this.begin=begin;
+			this.end=end;
+			this.sent=sent;
 		}
 
-		public static FormParser Render(CheckedPanel panel)
+		public static FormParser FromPanel(CheckedPanel panel)
 		{
 			FormParser result=new FormParser();
-			result.al=panel.an;
-			result.am=panel.aq;
-			result.OnPreRender=panel.ar;
-			result.RegisterAjaxUpdateScript=panel.SetFocus;
+			result.id=panel.id;
+			result.begin=panel.begin;
+			result.end=panel.end;
+			result.sent=panel.sent;
 			return result;
 		}
 	}

@@ -24,7 +24,7 @@ namespace Jalsanix
 						storedKeys = new System.Collections.Hashtable();
 						foreach( FormParser region in regions )
 						{
-							storedKeys[ region.al ] = region;
+							storedKeys[ region.id ] = region;
 						}
 					}
 					return stored;
@@ -55,11 +55,11 @@ namespace Jalsanix
 				System.Collections.ArrayList marked = new System.Collections.ArrayList();
 				for( int i = 0; i < regions.Length; i++ )
 				{
-					if( changed ? regions[ i ].al != PageKey : regionOffsets[ i ] == 0 )
+					if( changed ? regions[ i ].id != PageKey : regionOffsets[ i ] == 0 )
 					{
 						continue;
 					}
-					FormParser region = Stored.FindInnermost( regions[ i ].am, regions[ i ].OnPreRender, panels );
+					FormParser region = Stored.FindInnermost( regions[ i ].begin, regions[ i ].end, panels );
 					if( region != null && !marked.Contains( region ) )
 					{
 						marked.Add( region );
@@ -71,8 +71,8 @@ namespace Jalsanix
 					for( int j = 0; j < marked.Count; j++ )
 					{
 						FormParser outer = (FormParser)marked[ j ];
-						if( j != i && outer.am <= inner.am && inner.OnPreRender <= outer.OnPreRender
-							&& ( j < i || outer.am < inner.am || inner.OnPreRender < outer.OnPreRender ) )
+						if( j != i && outer.begin <= inner.begin && inner.end <= outer.end
+							&& ( j < i || outer.begin < inner.begin || inner.end < outer.end ) )
 						{
 							marked.RemoveAt( i );
 							break;

@@ -194,16 +194,16 @@ namespace Jalsanix
 					string summary = "";
 					foreach( CheckedPanel panel in panels.Values )
 					{
-						switch( panel.ap )
+						switch( panel.loadingType )
 						{
 							case LoadingType.Static:
-								summary = summary + '-' + panel.an + ' ';
+								summary = summary + '-' + panel.id + ' ';
 								break;
 							case LoadingType.TrackMouse:
-								summary = summary + '*' + panel.an + ' ';
+								summary = summary + '*' + panel.id + ' ';
 								break;
 							case LoadingType.ParentPanel:
-								summary = summary + '+' + panel.an + ' ';
+								summary = summary + '+' + panel.id + ' ';
 								break;
 						}
 					}
@@ -243,7 +243,7 @@ namespace Jalsanix
 			output.Remove( start, length );
 			foreach( CheckedPanel panel in panels.Values )
 			{
-				panel.Render( start, length );
+				panel.OnRemove( start, length );
 			}
 		}
 
@@ -252,7 +252,7 @@ namespace Jalsanix
 			output.Insert( index, text );
 			foreach( CheckedPanel panel in panels.Values )
 			{
-				panel.OnPreRender( index, text.Length );
+				panel.OnInsert( index, text.Length );
 			}
 		}
 
@@ -260,18 +260,18 @@ namespace Jalsanix
 		{
 			foreach( CheckedPanel panel in panels.Values )
 			{
-				int pos = panel.GetTextWriterWrapper;
+				int pos = panel.startIndex;
 				while( output[ pos ] != '>' )
 				{
 					pos--;
 				}
-				panel.GetTextWriterWrapper = pos;
-				pos = panel.Instance;
+				panel.startIndex = pos;
+				pos = panel.endIndex;
 				while( output[ pos ] != '<' )
 				{
 					pos++;
 				}
-				panel.Instance = pos;
+				panel.endIndex = pos;
 			}
 		}
 
@@ -279,15 +279,15 @@ namespace Jalsanix
 		{
 			foreach( CheckedPanel panel in panels.Values )
 			{
-				if( outer.aq > panel.aq )
+				if( outer.begin > panel.begin )
 				{
 					continue;
 				}
-				if( panel.ar > outer.ar )
+				if( panel.end > outer.end )
 				{
 					continue;
 				}
-				panel.SetFocus = true;
+				panel.sent = true;
 			}
 		}
 
@@ -318,19 +318,19 @@ namespace Jalsanix
 			bool highlight = false;
 			if( currentPanel != null && currentPanelDepth == depth && output != null )
 			{
-				currentPanel.Instance = output.Length;
-				currentPanel.RegisterAjaxUpdateScript = -currentPanel.RegisterAjaxUpdateScript;
+				currentPanel.endIndex = output.Length;
+				currentPanel.depth = -currentPanel.depth;
 				currentPanelDepth = int.MinValue;
 				currentPanel = null;
 				highlight = IsHighlightEnabled();
 				foreach( CheckedPanel panel in panels.Values )
 				{
-					if( panel == null || panel.RegisterAjaxUpdateScript < 0 || panel.RegisterAjaxUpdateScript <= currentPanelDepth )
+					if( panel == null || panel.depth < 0 || panel.depth <= currentPanelDepth )
 					{
 						continue;
 					}
 					currentPanel = panel;
-					currentPanelDepth = currentPanel.RegisterAjaxUpdateScript;
+					currentPanelDepth = currentPanel.depth;
 				}
 			}
 			writer.Render();
@@ -344,7 +344,7 @@ namespace Jalsanix
 		private void CollectPanelsAndFields()
 		{
 			pagePanel = new CheckedPanel( PageKey, int.MinValue, true, LoadingType.None, 0 );
-			pagePanel.Instance = output.Length - 1;
+			pagePanel.endIndex = output.Length - 1;
 			panels.Add( PageKey, pagePanel );
 			string text = output.ToString();
 			System.Text.RegularExpressions.Match match = Match.dr.Match( text );
@@ -353,7 +353,7 @@ namespace Jalsanix
 				bodyPanel = new CheckedPanel( BodyKey, int.MinValue, true, LoadingType.None, match.Index + match.Length - 1 );
 				panels.Add( BodyKey, bodyPanel );
 				match = Match.BodyEnd.Match( text );
-				bodyPanel.Instance = match.Index;
+				bodyPanel.endIndex = match.Index;
 			}
 			System.Text.RegularExpressions.MatchCollection matches = Match.GetTextWriterWrapper.Matches( text );
 			for( int i = matches.Count - 1; i >= 0; i-- )
@@ -645,8 +645,8 @@ namespace Jalsanix
 				System.Text.StringBuilder fullPage = new System.Text.StringBuilder( output.ToString() );
 				PrepareMarkup();
 				UncheckedPanel pageMap = new UncheckedPanel( output, panels );
-				pagePanel.aq = 0;
-				pagePanel.ar = pageMap.PanelCount - 1;
+				pagePanel.begin = 0;
+				pagePanel.end = pageMap.PanelCount - 1;
 				matchLengths = MeasureMatches( output, pageMap );
 				string script;
 				if( SendPageMap )
@@ -665,8 +665,8 @@ namespace Jalsanix
 
 			PrepareMarkup();
 			UncheckedPanel currentMap = new UncheckedPanel( output, panels );
-			pagePanel.aq = 0;
-			pagePanel.ar = currentMap.PanelCount - 1;
+			pagePanel.begin = 0;
+			pagePanel.end = currentMap.PanelCount - 1;
 			matchLengths = MeasureMatches( output, currentMap );
 			StringBuilder.LoadingPanel state = StringBuilder.LoadingPanel.Load( page, previousStateId, CacheSlotCount );
 			if( state.Regions == null )
@@ -715,7 +715,7 @@ namespace Jalsanix
 			{
 				for( int j = i + 1; j < regions.Length; j++ )
 				{
-					if( regions[ i ].am > regions[ j ].am )
+					if( regions[ i ].begin > regions[ j ].begin )
 					{
 						FormParser swap = regions[ i ];
 						regions[ i ] = regions[ j ];
@@ -734,12 +734,12 @@ namespace Jalsanix
 				int largest = int.MinValue;
 				foreach( FormParser region in regions )
 				{
-					CheckedPanel panel = (CheckedPanel)panels[ region.al ];
-					if( panel == null || !panel.ao )
+					CheckedPanel panel = (CheckedPanel)panels[ region.id ];
+					if( panel == null || !panel.updateable )
 					{
 						continue;
 					}
-					int size = region.OnPreRender - region.am;
+					int size = region.end - region.begin;
 					if( size > largest )
 					{
 						largest = size;
@@ -748,7 +748,7 @@ namespace Jalsanix
 				}
 				if( highlightRegion != null )
 				{
-					string name = highlightRegion.al;
+					string name = highlightRegion.id;
 					if( name == "" )
 					{
 						name = "";
@@ -767,27 +767,27 @@ namespace Jalsanix
 			for( int regionIndex = 0; regionIndex < regions.Length; regionIndex++ )
 			{
 				FormParser region = regions[ regionIndex ];
-				CheckedPanel panel = (CheckedPanel)panels[ region.al ];
+				CheckedPanel panel = (CheckedPanel)panels[ region.id ];
 				MarkNestedPanels( panel );
 				bool isHighlighted = highlight && object.ReferenceEquals( highlightRegion, region );
 
-				if( !region.RegisterAjaxUpdateScript )
+				if( !region.sent )
 				{
-					if( oldPos < region.am )
+					if( oldPos < region.begin )
 					{
-						newPos += region.am - oldPos;
-						result.AppendFormat( "", oldPos, region.am - 1 );
-						oldPos = region.am;
+						newPos += region.begin - oldPos;
+						result.AppendFormat( "", oldPos, region.begin - 1 );
+						oldPos = region.begin;
 					}
 					int start = newPos;
-					for( int i = panel.aq; i <= panel.ar; i++ )
+					for( int i = panel.begin; i <= panel.end; i++ )
 					{
 						result.Append( "" );
 						Match.Render( result, currentMap.du( i ) );
 						result.Append( '\n' );
 						newPos++;
 					}
-					oldPos = region.OnPreRender + 1;
+					oldPos = region.end + 1;
 					if( isHighlighted )
 					{
 						result.AppendFormat( "", start, newPos - 1 );
@@ -798,12 +798,12 @@ namespace Jalsanix
 				for( ; changeIndex < changes.Count; changeIndex++ )
 				{
 					RequestParser change = changes.Render( changeIndex );
-					if( change.Instance() < region.am )
+					if( change.Instance() < region.begin )
 					{
 						continue;
 					}
 					int changeEnd = change.Instance() + ( change.Render() == ResponseMode.OnPreRender ? -1 : 0 );
-					if( changeEnd > region.OnPreRender )
+					if( changeEnd > region.end )
 					{
 						break;
 					}
@@ -813,7 +813,7 @@ namespace Jalsanix
 						result.AppendFormat( "", oldPos, change.Instance() - 1 );
 						if( isHighlighted )
 						{
-							result.AppendFormat( "", oldPos > region.am ? oldPos : region.am, change.Instance() - 1 );
+							result.AppendFormat( "", oldPos > region.begin ? oldPos : region.begin, change.Instance() - 1 );
 						}
 						oldPos = change.Instance();
 					}
@@ -896,9 +896,9 @@ namespace Jalsanix
 					}
 				}
 
-				if( isHighlighted && oldPos <= region.OnPreRender )
+				if( isHighlighted && oldPos <= region.end )
 				{
-					result.AppendFormat( "", oldPos, region.OnPreRender );
+					result.AppendFormat( "", oldPos, region.end );
 				}
 			}
 
@@ -933,8 +933,8 @@ namespace Jalsanix
 					{
 						foreach( FormParser region in regions )
 						{
-							region.am += region.OnPreRender - region.am;
-							region.OnPreRender += region.am;
+							region.begin += region.end - region.begin;
+							region.end += region.begin;
 						}
 					}
 				}
@@ -942,17 +942,17 @@ namespace Jalsanix
 				if( regions.Length == 1 )
 				{
 					FormParser region = regions[ 0 ];
-					CheckedPanel panel = (CheckedPanel)panels[ region.al ];
-					if( panel.ao )
+					CheckedPanel panel = (CheckedPanel)panels[ region.id ];
+					if( panel.updateable )
 					{
 						updateAll = false;
-						if( region.al == BodyKey )
+						if( region.id == BodyKey )
 						{
-							result.AppendFormat( "", bodyPanel.aq, bodyPanel.ar );
+							result.AppendFormat( "", bodyPanel.begin, bodyPanel.end );
 							processor.Render( "", "", "", "", "" );
 							processor.Render( "", "", "", "", "" );
 						}
-						else if( region.al == PageKey )
+						else if( region.id == PageKey )
 						{
 							if( state.ContentMap.Length == 0 )
 							{
@@ -975,7 +975,7 @@ namespace Jalsanix
 						}
 						else
 						{
-							result.AppendFormat( "", panel.aq, panel.ar, panel.an );
+							result.AppendFormat( "", panel.begin, panel.end, panel.id );
 							processor.Render( "", "", "", "", "" );
 							processor.Render( "", "", "", "", "" );
 						}
@@ -986,8 +986,8 @@ namespace Jalsanix
 					bool first = true;
 					foreach( FormParser region in regions )
 					{
-						CheckedPanel panel = (CheckedPanel)panels[ region.al ];
-						if( !panel.ao )
+						CheckedPanel panel = (CheckedPanel)panels[ region.id ];
+						if( !panel.updateable )
 						{
 							continue;
 						}
@@ -997,7 +997,7 @@ namespace Jalsanix
 							first = false;
 							updateAll = false;
 						}
-						result.AppendFormat( "", panel.aq, panel.ar, panel.an );
+						result.AppendFormat( "", panel.begin, panel.end, panel.id );
 					}
 					if( !updateAll )
 					{
@@ -1158,7 +1158,7 @@ namespace Jalsanix
 				int index = 0;
 				foreach( CheckedPanel panel in panels )
 				{
-					Regions[ index++ ] = FormParser.Render( panel );
+					Regions[ index++ ] = FormParser.FromPanel( panel );
 				}
 			}
 
@@ -1226,16 +1226,16 @@ namespace Jalsanix
 				int bestSize = int.MaxValue;
 				foreach( FormParser region in Regions )
 				{
-					if( panels[ region.al ] == null )
+					if( panels[ region.id ] == null )
 					{
 						continue;
 					}
-					int size = region.OnPreRender - region.am;
-					if( region.am > start )
+					int size = region.end - region.begin;
+					if( region.begin > start )
 					{
 						continue;
 					}
-					if( end > region.OnPreRender )
+					if( end > region.end )
 					{
 						continue;
 					}
@@ -1253,10 +1253,10 @@ namespace Jalsanix
 			{
 				foreach( FormParser region in Regions )
 				{
-					object panel = panels[ region.al ];
+					object panel = panels[ region.id ];
 					if( panel != null )
 					{
-						((CheckedPanel)panel).SetFocus = region.RegisterAjaxUpdateScript;
+						((CheckedPanel)panel).sent = region.sent;
 					}
 				}
 			}

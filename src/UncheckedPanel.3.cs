@@ -19,14 +19,14 @@ namespace Jalsanix{
 		/// </summary>
 		public int Compare(InternalPanel range, CheckedPanel x){
 			int endOffset = range.start + range.length;
-			return x.GetTextWriterWrapper < range.start 
-				? 1 : x.GetTextWriterWrapper >= endOffset 
+			return x.startIndex < range.start 
+				? 1 : x.startIndex >= endOffset 
 				? -1 : 0;
 		}
 		public int CompareEnd(InternalPanel range, CheckedPanel x){
 			int endOffset = range.start + range.length;
-			return x.Instance < range.start
-				? 1 : x.Instance >= endOffset
+			return x.endIndex < range.start
+				? 1 : x.endIndex >= endOffset
 				? -1 : 0;
 		}
 

@@ -17,17 +17,17 @@ namespace Jalsanix{
 		int nearestDistance = int.MaxValue;
 		int result = int.MaxValue;
 		foreach(CheckedPanel panel in panelsTable.Values){
-			int distance = panel.Instance - panelIndex;
+			int distance = panel.endIndex - panelIndex;
 			if(distance <= 0)
 				continue;
 			if(distance < nearestDistance){
 				nearestDistance = distance;
-				result = panel.Instance;
+				result = panel.endIndex;
 			}
-			distance = panel.GetTextWriterWrapper + 1 - panelIndex;
+			distance = panel.startIndex + 1 - panelIndex;
 			if(distance > 0 && distance < nearestDistance){
 				nearestDistance = distance;
-				result = panel.GetTextWriterWrapper + 1;
+				result = panel.startIndex + 1;
 			}
 		}
 		return result;
@@ -96,11 +96,11 @@ namespace Jalsanix{
 			pannelsArrayListTmp.CopyTo(internalPanelsArray);
 	// Associates the AjaxPannels in our collection with their right positions.
 foreach(CheckedPanel ajaxPanel in ajaxContents.Values){
-			int result = FindPanel(ajaxPanel.GetTextWriterWrapper);
-			ajaxPanel.aq = result + 1;
-			result = FindPanel(ajaxPanel.Instance);
-			ajaxPanel.ar = result - 1;
-				if(ajaxPanel.aq > ajaxPanel.ar)
+			int result = FindPanel(ajaxPanel.startIndex);
+			ajaxPanel.begin = result + 1;
+			result = FindPanel(ajaxPanel.endIndex);
+			ajaxPanel.end = result - 1;
+				if(ajaxPanel.begin > ajaxPanel.end)
 					throw new ApplicationException();
 		}
 	}

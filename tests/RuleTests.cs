@@ -75,14 +75,14 @@ namespace Jalsanix.Tests
 
 			string[] lines = Enumerable.Range(0, map.PanelCount).Select(map.GetPanelByIndex).ToArray();
 			Assert.Equal(new[] { "<p>\n", "<div id=\"P\">", "\nline\n", "</div>\n", new string('x', 64), new string('x', 6) }, lines);
-			Assert.Equal(2, panel.aq);
-			Assert.Equal(2, panel.ar);
+			Assert.Equal(2, panel.begin);
+			Assert.Equal(2, panel.end);
 
 			body = "<div id=\"Q\">x</div>";
 			panel = new CheckedPanel("Q", 1, true, LoadingType.None, body.IndexOf("\">") + 1, body.IndexOf("</div>"));
 			map = new UncheckedPanel(new System.Text.StringBuilder(body), new Hashtable { { "Q", panel } });
-			Assert.Equal("x", map.GetPanelByIndex(panel.aq));
-			Assert.Equal(panel.aq, panel.ar);
+			Assert.Equal("x", map.GetPanelByIndex(panel.begin));
+			Assert.Equal(panel.begin, panel.end);
 		}
 
 		// A stream that hands its data out in short reads, as the Stream contract allows.
@@ -127,7 +127,7 @@ namespace Jalsanix.Tests
 			foreach (string key in panels.Split(' '))
 				existing[key] = key;
 			FormParser[] regions = (FormParser[])type.GetMethod("Render", new[] { typeof(Hashtable), typeof(bool) }).Invoke(cursor, new object[] { existing, changed });
-			return string.Join(" ", regions.Select(region => region.al));
+			return string.Join(" ", regions.Select(region => region.id));
 		}
 
 		[Theory]

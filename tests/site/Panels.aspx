@@ -11,8 +11,8 @@
 		object content = typeof(Jalsanix.Processor).GetField("content", flags).GetValue(Jalsanix.Processor.Instance(this));
 		Hashtable panels = (Hashtable)content.GetType().GetField("panels", flags).GetValue(content);
 		object track = panels["TrackPanel"];
-		writer.Write("<!--tracked " + track.GetType().GetField("ao").GetValue(track) + " "
-			+ track.GetType().GetField("ap").GetValue(track) + " " + panels.ContainsKey("Plain") + "-->");
+		writer.Write("<!--tracked " + track.GetType().GetField("updateable").GetValue(track) + " "
+			+ track.GetType().GetField("loadingType").GetValue(track) + " " + panels.ContainsKey("Plain") + "-->");
 	}
 </script>
 <html>
