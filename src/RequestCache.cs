@@ -17,8 +17,6 @@ namespace Jalsanix{
 			}
 			return InnerList.Add(toAdd);
 		}
-		internal int RegisterAjaxUpdateScript(RequestParser toAdd){ return Add(toAdd); }
-		public RequestParser Render(int index){ return this[index]; }
 		public RequestParser this[int index]
 		{
 			get{ return ((RequestParser)InnerList[index]);}

@@ -15,9 +15,6 @@ namespace Jalsanix{
 		/// </summary>
 		public int Position{ get{ return index; } }
 		public int Offset{ get{ return shift; } }
-		public ResponseMode Render(){ return mode; }
-		public int Instance(){ return index; }
-		public int RegisterAjaxUpdateScript(){ return length; }
 		private ResponseMode mode;
 		private int index;
 		private int shift;

@@ -18,8 +18,6 @@ namespace Jalsanix{
 			get{ return values[getIndex(index)];}
 			set{ values[getIndex(index)] = value;}
 		}
-		public int OnPreRender(int index){ return this[index]; }
-		public void Render(int index, int value){ this[index] = value; }
 		private int getIndex(int index)
 		{
 			return index + offset;

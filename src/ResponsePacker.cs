@@ -135,13 +135,13 @@ namespace Jalsanix
 		{
 			if(source.OnPreRender()>0 && target.OnPreRender()>0)
 			{
-				forwardPath.Render(1,0);
+				forwardPath[1]=0;
 
 				int sourceLength=source.OnPreRender();
 				int targetLength=target.OnPreRender();
 				int delta=sourceLength-targetLength;
 				
-				reversePath.Render(delta+1,sourceLength+1);
+				reversePath[delta+1]=sourceLength+1;
 		
 				return true;
 			}
@@ -156,13 +156,13 @@ namespace Jalsanix
 			RequestUnpacker path=forwardPath;
 			int x=0, y=0;
 
-			if (k==-D || (k!=D && path.OnPreRender(k-1) < path.OnPreRender(k+1)))
+			if (k==-D || (k!=D && path[k-1] < path[k+1]))
 			{
-				x=path.OnPreRender(k+1);
+				x=path[k+1];
 			}
 			else 
 			{
-				x=path.OnPreRender(k-1)+1;
+				x=path[k-1]+1;
 			}
 			y=x-k;
 
@@ -171,7 +171,7 @@ namespace Jalsanix
 				x++; y++;
 			}
 			
-			path.Render(k,x);
+			path[k]=x;
 			return x;
 		}
 
@@ -181,13 +181,13 @@ namespace Jalsanix
 			int diagonal=k+delta;
 			int x=0, y=0;
 
-			if (k==-D || (k!=D && path.OnPreRender(diagonal+1) <= path.OnPreRender(diagonal-1)))
+			if (k==-D || (k!=D && path[diagonal+1] <= path[diagonal-1]))
 			{
-				x=path.OnPreRender(diagonal+1)-1;
+				x=path[diagonal+1]-1;
 			}
 			else 
 			{
-				x=path.OnPreRender(diagonal-1);
+				x=path[diagonal-1];
 			}
 			y=x-diagonal;
 			
@@ -196,7 +196,7 @@ namespace Jalsanix
 				x--;y--;
 			}
 			
-			path.Render(diagonal,x);
+			path[diagonal]=x;
 			return x;
 		}
 
@@ -219,10 +219,10 @@ namespace Jalsanix
 				{
 					Render(source,target,C,j);
 
-					if (L%2!=0 && j>=L-(C-1) && j<=L+(C-1) && forwardPath.OnPreRender(j)>=reversePath.OnPreRender(j))
+					if (L%2!=0 && j>=L-(C-1) && j<=L+(C-1) && forwardPath[j]>=reversePath[j])
 					{
 						diagonal=j;
-						end=forwardPath.OnPreRender(j);
+						end=forwardPath[j];
 						start=end;
 						y=start-diagonal;
 
@@ -238,10 +238,10 @@ namespace Jalsanix
 				{
 					Render(source,target,C,j,L);
 
-					if (L%2==0 && j+L>=-C && j+L<=C && reversePath.OnPreRender(j+L)<=forwardPath.OnPreRender(j+L))
+					if (L%2==0 && j+L>=-C && j+L<=C && reversePath[j+L]<=forwardPath[j+L])
 					{
 						diagonal=j+L;
-						start=reversePath.OnPreRender(diagonal);
+						start=reversePath[diagonal];
 						end=start;
 						y=end-diagonal;
 
@@ -319,7 +319,7 @@ namespace Jalsanix
 				{
 					int I=Math.Min(C-x,Nc-y);
 					
-					cache.RegisterAjaxUpdateScript(new RequestParser(ResponseMode.GetTextWriterWrapper,x-1,y-1,I));
+					cache.Add(new RequestParser(ResponseMode.GetTextWriterWrapper,x-1,y-1,I));
 					
 					x+=I;
 					y+=I;
@@ -327,12 +327,12 @@ namespace Jalsanix
 
 				if (x<C)
 				{
-					cache.RegisterAjaxUpdateScript(new RequestParser(ResponseMode.Render,x-1,y-1,C-x));
+					cache.Add(new RequestParser(ResponseMode.Render,x-1,y-1,C-x));
 				}
 
 				if (y<Nc)
 				{
-					cache.RegisterAjaxUpdateScript(new RequestParser(ResponseMode.OnPreRender,x-1,y-1,Nc-y));
+					cache.Add(new RequestParser(ResponseMode.OnPreRender,x-1,y-1,Nc-y));
 				}
 
 				x=C+1;

@@ -97,7 +97,7 @@ namespace Jalsanix
 				for( int i = 0; i < map.PanelCount; i++ )
 				{
 					script.Append( '"' );
-					Match.Render( script, map.du( i ) );
+					Match.Render( script, map.GetPanelByIndex( i ) );
 					script.Append( '"' );
 					script.Append( ',' );
 				}
@@ -464,12 +464,12 @@ namespace Jalsanix
 			System.Text.RegularExpressions.MatchCollection matches = Match.Instance.Matches( content );
 			foreach( System.Text.RegularExpressions.Match match in matches )
 			{
-				int first = map.Render( match.Index );
-				int last = map.Render( match.Index + match.Length );
+				int first = map.FindPanel( match.Index );
+				int last = map.FindPanel( match.Index + match.Length );
 				int length = 0;
 				for( int i = first; i <= last; i++ )
 				{
-					length += map.Render()[ i ];
+					length += map.OffsetsArray[ i ];
 				}
 				lengths.Add( length );
 			}
@@ -687,25 +687,25 @@ namespace Jalsanix
 				return output;
 			}
 
-			ResponsePacker packer = new ResponsePacker( previousMap.Render(), currentMap.Render() );
+			ResponsePacker packer = new ResponsePacker( previousMap.OffsetsArray, currentMap.OffsetsArray );
 			RequestCache changes = packer.Render();
 			StringBuilder.InternalPanel cursor = new StringBuilder.InternalPanel( state.Regions );
 			foreach( RequestParser change in changes )
 			{
-				if( change.Instance() > cursor.Position )
+				if( change.Index > cursor.Position )
 				{
-					cursor.Skip( change.Instance() - cursor.Position );
+					cursor.Skip( change.Index - cursor.Position );
 				}
-				switch( change.Render() )
+				switch( change.ResponseMode )
 				{
 					case ResponseMode.Render:
-						cursor.Delete( change.RegisterAjaxUpdateScript() );
+						cursor.Delete( change.Length );
 						break;
 					case ResponseMode.OnPreRender:
-						cursor.Insert( change.RegisterAjaxUpdateScript() );
+						cursor.Insert( change.Length );
 						break;
 					case ResponseMode.GetTextWriterWrapper:
-						cursor.Replace( change.RegisterAjaxUpdateScript() );
+						cursor.Replace( change.Length );
 						break;
 				}
 			}
@@ -726,7 +726,7 @@ namespace Jalsanix
 
 			System.Text.StringBuilder result = new System.Text.StringBuilder();
 			result.Append( "" );
-			result.AppendFormat( "", previousMap.Render().Length, currentMap.Render().Length );
+			result.AppendFormat( "", previousMap.OffsetsArray.Length, currentMap.OffsetsArray.Length );
 			bool highlight = IsHighlightEnabled();
 			FormParser highlightRegion = null;
 			if( highlight )
@@ -783,7 +783,7 @@ namespace Jalsanix
 					for( int i = panel.begin; i <= panel.end; i++ )
 					{
 						result.Append( "" );
-						Match.Render( result, currentMap.du( i ) );
+						Match.Render( result, currentMap.GetPanelByIndex( i ) );
 						result.Append( '\n' );
 						newPos++;
 					}
@@ -797,33 +797,33 @@ namespace Jalsanix
 
 				for( ; changeIndex < changes.Count; changeIndex++ )
 				{
-					RequestParser change = changes.Render( changeIndex );
-					if( change.Instance() < region.begin )
+					RequestParser change = changes[ changeIndex ];
+					if( change.Index < region.begin )
 					{
 						continue;
 					}
-					int changeEnd = change.Instance() + ( change.Render() == ResponseMode.OnPreRender ? -1 : 0 );
+					int changeEnd = change.Index + ( change.ResponseMode == ResponseMode.OnPreRender ? -1 : 0 );
 					if( changeEnd > region.end )
 					{
 						break;
 					}
-					if( oldPos < change.Instance() )
+					if( oldPos < change.Index )
 					{
-						newPos += change.Instance() - oldPos;
-						result.AppendFormat( "", oldPos, change.Instance() - 1 );
+						newPos += change.Index - oldPos;
+						result.AppendFormat( "", oldPos, change.Index - 1 );
 						if( isHighlighted )
 						{
-							result.AppendFormat( "", oldPos > region.begin ? oldPos : region.begin, change.Instance() - 1 );
+							result.AppendFormat( "", oldPos > region.begin ? oldPos : region.begin, change.Index - 1 );
 						}
-						oldPos = change.Instance();
+						oldPos = change.Index;
 					}
 
-					switch( change.Render() )
+					switch( change.ResponseMode )
 					{
 						case ResponseMode.Render:
 						{
 							int deleteStart = oldPos;
-							oldPos += change.RegisterAjaxUpdateScript();
+							oldPos += change.Length;
 							if( isHighlighted )
 							{
 								bool inside = object.ReferenceEquals( state.FindInnermost( deleteStart, deleteStart, panels ), region );
@@ -845,11 +845,11 @@ namespace Jalsanix
 						case ResponseMode.OnPreRender:
 						{
 							int insertStart = newPos;
-							newPos += change.RegisterAjaxUpdateScript();
+							newPos += change.Length;
 							for( int i = insertStart; i < newPos; i++ )
 							{
 								result.Append( "" );
-								Match.Render( result, currentMap.du( i ) );
+								Match.Render( result, currentMap.GetPanelByIndex( i ) );
 								result.Append( '\n' );
 							}
 							if( isHighlighted )
@@ -863,12 +863,12 @@ namespace Jalsanix
 						{
 							int newStart = newPos;
 							int oldStart = oldPos;
-							newPos += change.RegisterAjaxUpdateScript();
-							oldPos += change.RegisterAjaxUpdateScript();
+							newPos += change.Length;
+							oldPos += change.Length;
 							for( int i = newStart; i < newPos; i++ )
 							{
 								result.Append( "" );
-								Match.Render( result, currentMap.du( i ) );
+								Match.Render( result, currentMap.GetPanelByIndex( i ) );
 								result.Append( '\n' );
 							}
 							if( isHighlighted )
@@ -1197,7 +1197,7 @@ namespace Jalsanix
 			public static void Store( Page page, uint slotCount, ulong stateId, UncheckedPanel map, int[] matchLengths, System.Collections.ICollection panels, string loadingTypes )
 			{
 				int slot = (int)( stateId % slotCount );
-				StringBuilder.LoadingPanel state = new StringBuilder.LoadingPanel( stateId, map.Render(), matchLengths, panels, loadingTypes );
+				StringBuilder.LoadingPanel state = new StringBuilder.LoadingPanel( stateId, map.OffsetsArray, matchLengths, panels, loadingTypes );
 				StringBuilder.stateCache.Render( "" + slot.ToString( CultureInfo.InvariantCulture ), state );
 			}
 

@@ -109,10 +109,6 @@ foreach(CheckedPanel ajaxPanel in ajaxContents.Values){
 		get{ return offsetsArray; }
 	}
 
-	public int[] Render(){ return offsetsArray; }
-	public int Render(int index){ return FindPanel(index); }
-	public string du(int panelIndex){ return GetPanelByIndex(panelIndex); }
-
 	public int PanelCount{
 		get{ return ajaxPanelsCount; }
 	}
