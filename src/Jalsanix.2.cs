@@ -25,9 +25,9 @@ namespace Jalsanix
     /// </summary>
     internal enum ResponseMode
     {
-        Render = 1,
-        OnPreRender,
-        GetTextWriterWrapper
+        Delete = 1,
+        Insert,
+        Replace
     }
     /// <summary>
     /// Unlike ResponseMode, numbering starts at 0, so equal names have values one lower.

@@ -11,8 +11,8 @@ namespace Jalsanix{
 		{
 			switch(toAdd.ResponseMode)
 			{
-				// GetTextWriterWrapper parts count twice their length in the total.
-				case ResponseMode.GetTextWriterWrapper: totalLength += 2 * toAdd.Length; break;
+				// Replace parts count twice their length in the total.
+				case ResponseMode.Replace: totalLength += 2 * toAdd.Length; break;
 				default:totalLength += toAdd.Length;break;
 			}
 			return InnerList.Add(toAdd);

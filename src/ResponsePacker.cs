@@ -319,7 +319,7 @@ namespace Jalsanix
 				{
 					int I=Math.Min(C-x,Nc-y);
 					
-					cache.Add(new RequestParser(ResponseMode.GetTextWriterWrapper,x-1,y-1,I));
+					cache.Add(new RequestParser(ResponseMode.Replace,x-1,y-1,I));
 					
 					x+=I;
 					y+=I;
@@ -327,12 +327,12 @@ namespace Jalsanix
 
 				if (x<C)
 				{
-					cache.Add(new RequestParser(ResponseMode.Render,x-1,y-1,C-x));
+					cache.Add(new RequestParser(ResponseMode.Delete,x-1,y-1,C-x));
 				}
 
 				if (y<Nc)
 				{
-					cache.Add(new RequestParser(ResponseMode.OnPreRender,x-1,y-1,Nc-y));
+					cache.Add(new RequestParser(ResponseMode.Insert,x-1,y-1,Nc-y));
 				}
 
 				x=C+1;

@@ -698,13 +698,13 @@ namespace Jalsanix
 				}
 				switch( change.ResponseMode )
 				{
-					case ResponseMode.Render:
+					case ResponseMode.Delete:
 						cursor.Delete( change.Length );
 						break;
-					case ResponseMode.OnPreRender:
+					case ResponseMode.Insert:
 						cursor.Insert( change.Length );
 						break;
-					case ResponseMode.GetTextWriterWrapper:
+					case ResponseMode.Replace:
 						cursor.Replace( change.Length );
 						break;
 				}
@@ -802,7 +802,7 @@ namespace Jalsanix
 					{
 						continue;
 					}
-					int changeEnd = change.Index + ( change.ResponseMode == ResponseMode.OnPreRender ? -1 : 0 );
+					int changeEnd = change.Index + ( change.ResponseMode == ResponseMode.Insert ? -1 : 0 );
 					if( changeEnd > region.end )
 					{
 						break;
@@ -820,7 +820,7 @@ namespace Jalsanix
 
 					switch( change.ResponseMode )
 					{
-						case ResponseMode.Render:
+						case ResponseMode.Delete:
 						{
 							int deleteStart = oldPos;
 							oldPos += change.Length;
@@ -842,7 +842,7 @@ namespace Jalsanix
 							}
 							break;
 						}
-						case ResponseMode.OnPreRender:
+						case ResponseMode.Insert:
 						{
 							int insertStart = newPos;
 							newPos += change.Length;
@@ -859,7 +859,7 @@ namespace Jalsanix
 							}
 							break;
 						}
-						case ResponseMode.GetTextWriterWrapper:
+						case ResponseMode.Replace:
 						{
 							int newStart = newPos;
 							int oldStart = oldPos;

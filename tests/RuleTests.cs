@@ -46,9 +46,9 @@ namespace Jalsanix.Tests
 				{
 					kept += change.Index - position;
 					result.AddRange(source.Skip(position).Take(change.Index - position));
-					if (change.ResponseMode != ResponseMode.Render)
+					if (change.ResponseMode != ResponseMode.Delete)
 						result.AddRange(target.Skip(change.Shift).Take(change.Length));
-					position = change.Index + (change.ResponseMode == ResponseMode.OnPreRender ? 0 : change.Length);
+					position = change.Index + (change.ResponseMode == ResponseMode.Insert ? 0 : change.Length);
 				}
 				kept += source.Length - position;
 				result.AddRange(source.Skip(position));
