@@ -106,7 +106,7 @@ namespace Jalsanix {
 							if (!script.StartsWith(Module.a("", 7))) {
 								throw new ApplicationException(Module.a("", 7));
 							}
-							if (!(bool)Processor.Render(Processor.InternalPanel.get_FallBackTimeout, (string)null, (IDictionary)null)) {
+							if (!(bool)Processor.GetConfigValue(Processor.InternalPanel.ShowAdvisor, (string)null, (IDictionary)null)) {
 								System.Text.RegularExpressions.Regex headerRegex = new System.Text.RegularExpressions.Regex(Module.a("", 7), RegexOptions.Singleline | RegexOptions.CultureInvariant);
 								System.Text.RegularExpressions.Match header = headerRegex.Match(script);
 								if (header == null || !header.Success) {
@@ -141,7 +141,7 @@ namespace Jalsanix {
 				context.Response.Charset = Module.a("", 7);
 				string headerValue = context.Request.Headers.Get(Module.a("", 7));
 				if (headerValue != null && headerValue.IndexOf(Module.a("", 7)) >= 0
-					&& (bool)Processor.Render(Processor.InternalPanel.get_JalsanixEnabled, (string)null, (IDictionary)null)) {
+					&& (bool)Processor.GetConfigValue(Processor.InternalPanel.ResponseCompression, (string)null, (IDictionary)null)) {
 					context.Response.AddHeader(Module.a("", 7), coreScriptCompressedTag);
 					context.Response.AddHeader(Module.a("", 7), Module.a("", 7));
 					context.Response.BinaryWrite(coreScriptCompressed);
@@ -180,7 +180,7 @@ namespace Jalsanix {
 				context.Response.Charset = Module.a("", 7);
 				string headerValue = context.Request.Headers.Get(Module.a("", 7));
 				if (headerValue != null && headerValue.IndexOf(Module.a("", 7)) >= 0
-					&& (bool)Processor.Render(Processor.InternalPanel.get_JalsanixEnabled, (string)null, (IDictionary)null)) {
+					&& (bool)Processor.GetConfigValue(Processor.InternalPanel.ResponseCompression, (string)null, (IDictionary)null)) {
 					context.Response.AddHeader(Module.a("", 7), updateScriptCompressedTag);
 					context.Response.AddHeader(Module.a("", 7), Module.a("", 7));
 					context.Response.BinaryWrite(updateScriptCompressed);

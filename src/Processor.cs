@@ -67,20 +67,20 @@ namespace Jalsanix
 		#region Internal settings
 		internal enum InternalPanel
 		{
-			Render						= 0,
-			OnPreRender					= 1,
-			GetTextWriterWrapper		= 2,
-			Instance					= 3,
-			RegisterAjaxUpdateScript	= 4,
-			JalsanixUpdateable			= 5,
-			JalsanixLoading				= 6,
-			InsertSubstring				= 7,
-			RemoveSubstring				= 8,
-			get_JalsanixEnabled			= 9,
-			get_PreloadAjaxContent		= 10,
-			ViewState					= 11,
-			get_FallBackTimeout			= 12,
-			get_FallBackTimeoutMessage	= 13,
+			JalsanixEnabled				= 0,
+			PreloadAjaxContent			= 1,
+			FallBackTimeout				= 2,
+			FallBackTimeoutMessage		= 3,
+			ForceFocusScript			= 4,
+			IgnoreScriptChanges			= 5,
+			HistoryDepth				= 6,
+			DisableFormWhilePostBack	= 7,
+			PostProcessingLevel			= 8,
+			ResponseCompression			= 9,
+			SessionExpirationHandling	= 10,
+			HandlePageTransition		= 11,
+			ShowAdvisor					= 12,
+			TimerInterval				= 13,
 		}
 		#endregion
 
@@ -314,42 +314,42 @@ namespace Jalsanix
 		{
 			switch (argument)
 			{
-				case InternalPanel.Render						: return true;
-				case InternalPanel.OnPreRender					: return false;
-				case InternalPanel.GetTextWriterWrapper			: return 20;
-				case InternalPanel.Instance						: return string.Empty;
-				case InternalPanel.RegisterAjaxUpdateScript		: return true;
-				case InternalPanel.JalsanixUpdateable			: return false;
-				case InternalPanel.JalsanixLoading				: return 2;
-				case InternalPanel.InsertSubstring				: return false;
-				case InternalPanel.RemoveSubstring				: return Jalsanix.PostProcessingLevel.Default;
-				case InternalPanel.get_JalsanixEnabled			: return true;
-				case InternalPanel.get_PreloadAjaxContent		: return Jalsanix.SessionExpirationHandling.FallbackToAspNet;
-				case InternalPanel.ViewState					: return true;
-				case InternalPanel.get_FallBackTimeout			: return true;
-				case InternalPanel.get_FallBackTimeoutMessage	: return 0;
+				case InternalPanel.JalsanixEnabled				: return true;
+				case InternalPanel.PreloadAjaxContent			: return false;
+				case InternalPanel.FallBackTimeout				: return 20;
+				case InternalPanel.FallBackTimeoutMessage		: return string.Empty;
+				case InternalPanel.ForceFocusScript				: return true;
+				case InternalPanel.IgnoreScriptChanges			: return false;
+				case InternalPanel.HistoryDepth					: return 2;
+				case InternalPanel.DisableFormWhilePostBack		: return false;
+				case InternalPanel.PostProcessingLevel			: return Jalsanix.PostProcessingLevel.Default;
+				case InternalPanel.ResponseCompression			: return true;
+				case InternalPanel.SessionExpirationHandling	: return Jalsanix.SessionExpirationHandling.FallbackToAspNet;
+				case InternalPanel.HandlePageTransition			: return true;
+				case InternalPanel.ShowAdvisor					: return true;
+				case InternalPanel.TimerInterval				: return 0;
 				default											: throw new ArgumentOutOfRangeException("argument", ((int)argument).ToString(CultureInfo.InvariantCulture));
 			}
 		}
 
-		internal object GetTextWriterWrapper(InternalPanel argument)
+		internal object GetSetting(InternalPanel argument)
 		{
 			switch (argument)
 			{
-				case InternalPanel.Render						: return this.JalsanixEnabled;
-				case InternalPanel.OnPreRender					: return this.PreloadAjaxContent;
-				case InternalPanel.GetTextWriterWrapper			: return this.FallBackTimeout;
-				case InternalPanel.Instance						: return this.FallBackTimeoutMessage;
-				case InternalPanel.RegisterAjaxUpdateScript		: return this.ForceFocusScript;
-				case InternalPanel.JalsanixUpdateable			: return this.IgnoreScriptChanges;
-				case InternalPanel.JalsanixLoading				: return this.HistoryDepth;
-				case InternalPanel.InsertSubstring				: return this.DisableFormWhilePostBack;
-				case InternalPanel.RemoveSubstring				: return this.PostProcessingLevel;
-				case InternalPanel.get_JalsanixEnabled			: return this.ResponseCompression;
-				case InternalPanel.get_PreloadAjaxContent		: return this.SessionExpirationHandling;
-				case InternalPanel.ViewState					: return this.HandlePageTransition;
-				case InternalPanel.get_FallBackTimeout			: return this.ShowAdvisor;
-				case InternalPanel.get_FallBackTimeoutMessage	: return this.TimerInterval;
+				case InternalPanel.JalsanixEnabled				: return this.JalsanixEnabled;
+				case InternalPanel.PreloadAjaxContent			: return this.PreloadAjaxContent;
+				case InternalPanel.FallBackTimeout				: return this.FallBackTimeout;
+				case InternalPanel.FallBackTimeoutMessage		: return this.FallBackTimeoutMessage;
+				case InternalPanel.ForceFocusScript				: return this.ForceFocusScript;
+				case InternalPanel.IgnoreScriptChanges			: return this.IgnoreScriptChanges;
+				case InternalPanel.HistoryDepth					: return this.HistoryDepth;
+				case InternalPanel.DisableFormWhilePostBack		: return this.DisableFormWhilePostBack;
+				case InternalPanel.PostProcessingLevel			: return this.PostProcessingLevel;
+				case InternalPanel.ResponseCompression			: return this.ResponseCompression;
+				case InternalPanel.SessionExpirationHandling	: return this.SessionExpirationHandling;
+				case InternalPanel.HandlePageTransition			: return this.HandlePageTransition;
+				case InternalPanel.ShowAdvisor					: return this.ShowAdvisor;
+				case InternalPanel.TimerInterval				: return this.TimerInterval;
 				default											: throw new ArgumentOutOfRangeException("argument", ((int)argument).ToString(CultureInfo.InvariantCulture));
 			}
 		}
@@ -362,14 +362,14 @@ namespace Jalsanix
 			string key = panelKeys[(int)setting];
 			object  value = null;
 
-			if (setting == InternalPanel.Render && HttpContext.Current != null && HttpContext.Current.Session != null)
+			if (setting == InternalPanel.JalsanixEnabled && HttpContext.Current != null && HttpContext.Current.Session != null)
 				value = HttpContext.Current.Session[Jalsanix.Processor.ControlName + key];
 			else 
 			if (ViewState != null)
 				value = ViewState[Jalsanix.Processor.ControlName + key];
 
 			if (value == null)
-				value = Render(setting, key, config);
+				value = GetConfigValue(setting, key, config);
 
 			values[setting] = value;
 
@@ -381,7 +381,7 @@ namespace Jalsanix
 			get { return System.Configuration.ConfigurationSettings.GetConfig(ControlName) as System.Collections.IDictionary; }
 		}
 
-		internal static object Render(InternalPanel setting, string key, System.Collections.IDictionary config)
+		internal static object GetConfigValue(InternalPanel setting, string key, System.Collections.IDictionary config)
 		{
 			if (config == null)
 				config = ConfigSection;
@@ -428,7 +428,7 @@ namespace Jalsanix
 
 			if (value == newValue) return;
 
-			if (setting == InternalPanel.Render && HttpContext.Current != null && HttpContext.Current.Session != null)
+			if (setting == InternalPanel.JalsanixEnabled && HttpContext.Current != null && HttpContext.Current.Session != null)
 				HttpContext.Current.Session[ControlName + panelKeys[(int)setting]] = newValue;
 			else
 			if (ViewState != null)
@@ -489,8 +489,8 @@ namespace Jalsanix
 		[DefaultValue(true)]
 		public virtual bool JalsanixEnabled
 		{
-			get { return (bool)GetValue(InternalPanel.Render); }
-			set { SetValue(InternalPanel.Render, value); }
+			get { return (bool)GetValue(InternalPanel.JalsanixEnabled); }
+			set { SetValue(InternalPanel.JalsanixEnabled, value); }
 		}
 
         [Category(PanelCategory)]
@@ -498,16 +498,16 @@ namespace Jalsanix
         [Description("Indicates whether the Jalsanix should preload encoded version of the page for a faster interaction with the server.")]
 		public virtual bool PreloadAjaxContent
 		{
-			get { return (bool)GetValue(InternalPanel.OnPreRender); }
-			set { SetValue(InternalPanel.OnPreRender, value); }
+			get { return (bool)GetValue(InternalPanel.PreloadAjaxContent); }
+			set { SetValue(InternalPanel.PreloadAjaxContent, value); }
 		}
 
 		[Category(PanelCategory)]
 		[DefaultValue(20), Description("Defines the time limit in seconds for the client-side code to wait for a server response.")]
 		public virtual int FallBackTimeout
 		{
-			get { return (int)GetValue(InternalPanel.GetTextWriterWrapper); }
-			set { SetValue(InternalPanel.GetTextWriterWrapper, value); }
+			get { return (int)GetValue(InternalPanel.FallBackTimeout); }
+			set { SetValue(InternalPanel.FallBackTimeout, value); }
 		}
 
 		[Category(PanelCategory)]
@@ -515,8 +515,8 @@ namespace Jalsanix
 		[Description("Defines an error message displayed to website visitors when AJAX request to the server has timed out and there occurs switching to a Web 1.0 postback.")]
 		public virtual string FallBackTimeoutMessage
 		{
-			get { return (string)GetValue(InternalPanel.Instance); }
-			set { SetValue(InternalPanel.Instance, value); }
+			get { return (string)GetValue(InternalPanel.FallBackTimeoutMessage); }
+			set { SetValue(InternalPanel.FallBackTimeoutMessage, value); }
 		}
 
         [Category(PanelCategory)]
@@ -524,8 +524,8 @@ namespace Jalsanix
         [DefaultValue(true)]
         public virtual bool ForceFocusScript
         {
-            get { return (bool)GetValue(InternalPanel.RegisterAjaxUpdateScript); }
-            set { SetValue(InternalPanel.RegisterAjaxUpdateScript, value); }
+            get { return (bool)GetValue(InternalPanel.ForceFocusScript); }
+            set { SetValue(InternalPanel.ForceFocusScript, value); }
         }
 
         [Category(PanelCategory)]
@@ -533,16 +533,16 @@ namespace Jalsanix
         [DefaultValue(false)]
         public virtual bool IgnoreScriptChanges
         {
-            get { return (bool)GetValue(InternalPanel.JalsanixUpdateable); }
-            set { SetValue(InternalPanel.JalsanixUpdateable, value); }
+            get { return (bool)GetValue(InternalPanel.IgnoreScriptChanges); }
+            set { SetValue(InternalPanel.IgnoreScriptChanges, value); }
         }
 
         [Category(PanelCategory)]
         [DefaultValue(2), Description("Defines a size of the internal stack of website pages already retrieved by the client.")]
         public virtual int HistoryDepth
         {
-            get { return (int)GetValue(InternalPanel.JalsanixLoading); }
-            set { SetValue(InternalPanel.JalsanixLoading, value); }
+            get { return (int)GetValue(InternalPanel.HistoryDepth); }
+            set { SetValue(InternalPanel.HistoryDepth, value); }
         }
 
 		[Category(PanelCategory)]
@@ -550,8 +550,8 @@ namespace Jalsanix
 		[Description("Defines whether the web form will be disabled during AJAX updates.")]
 		public virtual bool DisableFormWhilePostBack
 		{
-			get { return (bool)GetValue(InternalPanel.InsertSubstring); }
-			set { SetValue(InternalPanel.InsertSubstring, value); }
+			get { return (bool)GetValue(InternalPanel.DisableFormWhilePostBack); }
+			set { SetValue(InternalPanel.DisableFormWhilePostBack, value); }
 		}
 
 		[Category(PanelCategory)]
@@ -559,8 +559,8 @@ namespace Jalsanix
 		[Description("Post processing level")]
 		public virtual Jalsanix.PostProcessingLevel PostProcessingLevel
 		{
-			get { return (PostProcessingLevel)GetValue(InternalPanel.RemoveSubstring); }
-			set { SetValue(InternalPanel.RemoveSubstring, value); }
+			get { return (PostProcessingLevel)GetValue(InternalPanel.PostProcessingLevel); }
+			set { SetValue(InternalPanel.PostProcessingLevel, value); }
 		}
 
 	    [DefaultValue(true)]
@@ -568,8 +568,8 @@ namespace Jalsanix
 	    [Description("Enables or disables response compression.")]
 	    public virtual bool ResponseCompression
 	    {
-	        get { return (bool)GetValue(InternalPanel.get_JalsanixEnabled); }
-	        set { SetValue(InternalPanel.get_JalsanixEnabled, value); }
+	        get { return (bool)GetValue(InternalPanel.ResponseCompression); }
+	        set { SetValue(InternalPanel.ResponseCompression, value); }
 	    }
 
 	    [Description("Specifies one of the available modes of session expiration handling and recovery.")]
@@ -577,8 +577,8 @@ namespace Jalsanix
 	    [DefaultValue(SessionExpirationHandling.FallbackToAspNet)]
 	    public virtual SessionExpirationHandling SessionExpirationHandling
 	    {
-	        get { return (SessionExpirationHandling)GetValue(InternalPanel.get_PreloadAjaxContent); }
-	        set { SetValue(InternalPanel.get_PreloadAjaxContent, value); }
+	        get { return (SessionExpirationHandling)GetValue(InternalPanel.SessionExpirationHandling); }
+	        set { SetValue(InternalPanel.SessionExpirationHandling, value); }
 	    }
 
 	    [DefaultValue(true)]
@@ -586,15 +586,15 @@ namespace Jalsanix
         [Description("Gets or sets a value indicating that the client-side code should handle navigation from one AJAX-enabled ASP.NET page to another. ")]
         public virtual bool HandlePageTransition
         {
-            get { return (bool)GetValue(InternalPanel.ViewState);	}
-            set { SetValue(InternalPanel.ViewState, value); }
+            get { return (bool)GetValue(InternalPanel.HandlePageTransition);	}
+            set { SetValue(InternalPanel.HandlePageTransition, value); }
         }
 
         [Browsable(false)]
         [Category(PanelCategory)]
         public bool ShowAdvisor
         {
-            get { return (bool)GetValue(InternalPanel.get_FallBackTimeout); }
+            get { return (bool)GetValue(InternalPanel.ShowAdvisor); }
         }
 
         [Category(PanelCategory)]
@@ -602,7 +602,7 @@ namespace Jalsanix
         [Description("Sets the interval in seconds at which to execute an AJAX-based page update.")]
         public int TimerInterval
         {
-            get { return (int)GetValue(InternalPanel.get_FallBackTimeoutMessage); }
+            get { return (int)GetValue(InternalPanel.TimerInterval); }
             set
             {
 				if (this.TimerInterval == value) return;
@@ -610,7 +610,7 @@ namespace Jalsanix
                 {
 					value = 0;
                 }
-                SetValue(InternalPanel.get_FallBackTimeoutMessage, value);
+                SetValue(InternalPanel.TimerInterval, value);
 				RegisterAjaxUpdateScript("Jalsanix.Processor.Timeout", "{ var processor = aux.getProcessor(); if (processor != null) processor.timeout = " + value.ToString() + "; }");
 			}
 		}

@@ -109,34 +109,34 @@ namespace Jalsanix
 
 		private uint CacheSlotCount
 		{
-			get { return (uint)(int)processor.GetTextWriterWrapper( Processor.InternalPanel.JalsanixLoading ); }
+			get { return (uint)(int)processor.GetSetting( Processor.InternalPanel.HistoryDepth ); }
 		}
 
 		private bool PartialUpdatesEnabled
 		{
-			get { return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.Render ); }
+			get { return (bool)processor.GetSetting( Processor.InternalPanel.JalsanixEnabled ); }
 		}
 
 		private bool SendPageMap
 		{
-			get { return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.OnPreRender ); }
+			get { return (bool)processor.GetSetting( Processor.InternalPanel.PreloadAjaxContent ); }
 		}
 
 		private bool SkipMatchLengths
 		{
-			get { return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.JalsanixUpdateable ); }
+			get { return (bool)processor.GetSetting( Processor.InternalPanel.IgnoreScriptChanges ); }
 		}
 
 		private int TimeoutSeconds
 		{
-			get { return (int)processor.GetTextWriterWrapper( Processor.InternalPanel.GetTextWriterWrapper ); }
+			get { return (int)processor.GetSetting( Processor.InternalPanel.FallBackTimeout ); }
 		}
 
 		private string MessageText
 		{
 			get
 			{
-				string text = (string)processor.GetTextWriterWrapper( Processor.InternalPanel.Instance );
+				string text = (string)processor.GetSetting( Processor.InternalPanel.FallBackTimeoutMessage );
 				if( text == null )
 				{
 					return string.Empty;
@@ -147,27 +147,27 @@ namespace Jalsanix
 
 		private bool AlternateMode
 		{
-			get { return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.InsertSubstring ); }
+			get { return (bool)processor.GetSetting( Processor.InternalPanel.DisableFormWhilePostBack ); }
 		}
 
 		private SessionExpirationHandling SessionExpiration
 		{
-			get { return (SessionExpirationHandling)processor.GetTextWriterWrapper( Processor.InternalPanel.get_PreloadAjaxContent ); }
+			get { return (SessionExpirationHandling)processor.GetSetting( Processor.InternalPanel.SessionExpirationHandling ); }
 		}
 
 		private bool ProcessHeadElements
 		{
-			get { return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.ViewState ); }
+			get { return (bool)processor.GetSetting( Processor.InternalPanel.HandlePageTransition ); }
 		}
 
 		private bool IsHighlightEnabled()
 		{
-			return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.get_FallBackTimeout );
+			return (bool)processor.GetSetting( Processor.InternalPanel.ShowAdvisor );
 		}
 
 		private bool IsCompressionEnabled()
 		{
-			return (bool)processor.GetTextWriterWrapper( Processor.InternalPanel.get_JalsanixEnabled );
+			return (bool)processor.GetSetting( Processor.InternalPanel.ResponseCompression );
 		}
 
 		private string GetClientPrefix()
@@ -182,7 +182,7 @@ namespace Jalsanix
 
 		private int GetFallbackSetting()
 		{
-			return (int)processor.GetTextWriterWrapper( Processor.InternalPanel.get_FallBackTimeoutMessage );
+			return (int)processor.GetSetting( Processor.InternalPanel.TimerInterval );
 		}
 
 		private string LoadingTypesSummary
