@@ -12,7 +12,7 @@ using System.Web;
 namespace Jalsanix {
 	internal class ArrayList {
 		internal static readonly string CoreScriptPath = Module.a("", 13);
-		internal static readonly string OnPreRender = Module.a("", 13);
+		internal static readonly string UpdateScriptPath = Module.a("", 13);
 		private static readonly object applicationMarker = new object();
 		private static readonly string applicationKey = Module.a("", 13);
 		private static string validatedConfig = null;
@@ -27,7 +27,7 @@ namespace Jalsanix {
 		private static object syncRoot = new object();
 		private static object handledKey = new object();
 
-		internal static bool Render(HttpApplication application) {
+		internal static bool IsInitialized(HttpApplication application) {
 			return application.Application[applicationKey] != null;
 		}
 
@@ -71,8 +71,8 @@ namespace Jalsanix {
 			return hash;
 		}
 
-		internal static bool Render() {
-			return Render(HttpContext.Current);
+		internal static bool HandleScriptRequest() {
+			return HandleScriptRequest(HttpContext.Current);
 		}
 
 		internal static byte[] Render(System.Security.Cryptography.DESCryptoServiceProvider provider) {
@@ -91,7 +91,7 @@ namespace Jalsanix {
 			return result;
 		}
 
-		internal static bool Render(HttpContext context) {
+		internal static bool HandleScriptRequest(HttpContext context) {
 			if (context.Items[handledKey] != null) {
 				return (bool)context.Items[handledKey];
 			}
@@ -128,7 +128,7 @@ namespace Jalsanix {
 									throw new ApplicationException(Module.a("", 7) + script.Substring(script.IndexOf(Module.a("", 7)), Math.Min(50, script.Length - script.IndexOf(Module.a("", 7)))));
 								}
 							}
-							coreScriptCompressed = StringBuilder.Render(Encoding.ASCII.GetBytes(script));
+							coreScriptCompressed = StringBuilder.Compress(Encoding.ASCII.GetBytes(script));
 							string version = script.GetHashCode().ToString() + Module.a("", 7) + script.Length.ToString();
 							coreScriptTag = "\"" + Module.a("", 7) + version + "\"";
 							coreScriptCompressedTag = "\"" + Module.a("", 7) + version + "\"";
@@ -151,8 +151,8 @@ namespace Jalsanix {
 				}
 				context.Response.End();
 			} else if (context.Request.RequestType == Module.a("", 7)
-				&& (context.Request.Url.AbsolutePath.ToUpper(CultureInfo.InvariantCulture).EndsWith(OnPreRender)
-					|| context.Request.Params[Module.a("", 7)] == OnPreRender)) {
+				&& (context.Request.Url.AbsolutePath.ToUpper(CultureInfo.InvariantCulture).EndsWith(UpdateScriptPath)
+					|| context.Request.Params[Module.a("", 7)] == UpdateScriptPath)) {
 				if (updateScript == null) {
 					lock (syncRoot) {
 						if (updateScript == null) {
@@ -167,7 +167,7 @@ namespace Jalsanix {
 									script = reader.ReadToEnd();
 								}
 							}
-							updateScriptCompressed = StringBuilder.Render(Encoding.ASCII.GetBytes(script));
+							updateScriptCompressed = StringBuilder.Compress(Encoding.ASCII.GetBytes(script));
 							string version = script.GetHashCode().ToString() + Module.a("", 7) + script.Length.ToString();
 							updateScriptTag = "\"" + Module.a("", 7) + version + "\"";
 							updateScriptCompressedTag = "\"" + Module.a("", 7) + version + "\"";

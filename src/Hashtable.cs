@@ -138,11 +138,11 @@ namespace Jalsanix {
                 }
             }
         }
-        public static void GetTextWriterWrapper(System.Web.UI.Page page, 
+        public static void PostProcess(System.Web.UI.Page page, 
             Processor processor) {
             Render((System.Web.UI.Control)page, processor.PostProcessingLevel);
         }
-        public static void OnPreRender(System.Web.UI.Page page, 
+        public static void ScanAnchors(System.Web.UI.Page page, 
             Processor processor) {
             if ((processor.PostProcessingLevel & PostProcessingLevel.AnchorScan) == 0)
                 return;
@@ -215,11 +215,11 @@ namespace Jalsanix {
 [System.Reflection.DefaultMemberAttribute("Item")]
     internal class Regex : System.Collections.Hashtable {
         [System.Runtime.CompilerServices.SpecialName]
-        public void Render(long key, string value) {
+        public void Set(long key, string value) {
             lock (SyncRoot)
                 this[key] = value;
         }
-        public bool ea(long key, string value) {         
+        public bool IsLatest(long key, string value) {         
             long latestKey;          
             System.IDisposable disposable;            
             string latestValue;
@@ -278,7 +278,7 @@ namespace Jalsanix {
     [System.Reflection.DefaultMemberAttribute("Item")]
     internal class Html32TextWriter : System.Collections.Hashtable {
         [System.Runtime.CompilerServices.SpecialName]
-        public object Render(object index) {
+        public object Get(object index) {
             object result = null;
             object obj = SyncRoot;
             lock (obj) {
@@ -288,7 +288,7 @@ namespace Jalsanix {
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public void Render(object index, object value) {
+        public void Set(object index, object value) {
             lock (SyncRoot) {
                 base[index] = value;
             }

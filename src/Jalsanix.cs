@@ -66,7 +66,7 @@ public override void AddAttribute(HtmlTextWriterAttribute key, string value)
 
 public override void RenderBeginTag(HtmlTextWriterTag tagKey)
 {
-	builder.Render(this, elementId, tagKey, showLoading, loadingType);
+	builder.RenderBeginTag(this, elementId, tagKey, showLoading, loadingType);
 	
 	elementId = null;
 	showLoading = true;
@@ -78,7 +78,7 @@ public void Render(HtmlTextWriterTag tagKey)
 }
 public override void RenderEndTag()
 {
-	builder.Render(this);
+	builder.RenderEndTag(this);
 }
 public void Render()
 {
@@ -146,7 +146,7 @@ public override void AddAttribute(HtmlTextWriterAttribute key, string value)
 }
 public override void RenderBeginTag(HtmlTextWriterTag tagKey)
 {
-	builder.Render(this, elementId, tagKey, showLoading, loadingType);
+	builder.RenderBeginTag(this, elementId, tagKey, showLoading, loadingType);
 	
 	elementId = null;
 	showLoading = true;
@@ -158,7 +158,7 @@ public void Render(HtmlTextWriterTag tagKey)
 }
 public override void RenderEndTag()
 {
-	builder.Render(this);
+	builder.RenderEndTag(this);
 }
 public void Render()
 {

@@ -11,7 +11,7 @@ namespace Jalsanix {
 		public static readonly System.Text.RegularExpressions.Regex UpdateScriptTag = new System.Text.RegularExpressions.Regex("(?i:(?=>((<script[^>]+src=[\"]{0,1}[^>\"]*update\\.js(&(amp;){0,1}version=\\d+){0,1}.+?(</script>|/>)))))", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
 		public static readonly System.Text.RegularExpressions.Regex OnPreRender = new System.Text.RegularExpressions.Regex("(?i:(?=(<script[^>]+src=[\"]{0,1}([^>\"]*?jsfw\\?ajx\\=.+?[^/]).+?(&(amp;){0,1}var=.+?)*(</script>|/>))))", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
 		public static readonly System.Text.RegularExpressions.Regex GetTextWriterWrapper = new System.Text.RegularExpressions.Regex("(?i:(=(.+?(update\\.js(&(amp;){0,1}version=\\d+){0,1}))\"></script>))", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
-		public static readonly System.Text.RegularExpressions.Regex dr = new System.Text.RegularExpressions.Regex("<body[^>]*>", RegexOptions.IgnoreCase);
+		public static readonly System.Text.RegularExpressions.Regex BodyStart = new System.Text.RegularExpressions.Regex("<body[^>]*>", RegexOptions.IgnoreCase);
 		public static readonly System.Text.RegularExpressions.Regex BodyEnd = new System.Text.RegularExpressions.Regex("</body>", RegexOptions.IgnoreCase);
 		public static readonly System.Text.RegularExpressions.Regex Instance = new System.Text.RegularExpressions.Regex(Module.a("", 16), RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
 

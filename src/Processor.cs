@@ -149,7 +149,7 @@ namespace Jalsanix
 		{
 			ArrayList.Initialize(httpApplication);
 			
-			return ArrayList.Render();
+			return ArrayList.HandleScriptRequest();
 		}
 
 		protected override void OnInit(EventArgs e)
@@ -172,11 +172,11 @@ namespace Jalsanix
 
 		private void OnPagePreRender(object sender, EventArgs args)
 		{
-			if (!ArrayList.Render(HttpContext.Current.ApplicationInstance)) 
+			if (!ArrayList.IsInitialized(HttpContext.Current.ApplicationInstance)) 
 				throw new HttpException("Jalsanix can not handle the page on postback");
 
-			this.content.GetTextWriterWrapper(Page);
-			Hashtable.GetTextWriterWrapper(Page, this);
+			this.content.AttachTo(Page);
+			Hashtable.PostProcess(Page, this);
 			if (ForceFocusScript)
 			{
 				if (loadingPanel == null)
@@ -288,7 +288,7 @@ namespace Jalsanix
 			}
 		}
 
-		internal void OnPreRender(string viewState)
+		internal void OnBeforeAnalyze(string viewState)
 		{
 			if (beforeAnalyze != null)
 				beforeAnalyze(this, EventArgs.Empty);
@@ -297,17 +297,17 @@ namespace Jalsanix
 		[Browsable(false)]
 		public string Content
 		{
-			get { return content.Instance; }
+			get { return content.Content; }
 		}
 
 		public void RemoveSubstring(int startIndex, int count)
 		{
-			content.Render(startIndex, count);
+			content.RemoveSubstring(startIndex, count);
 		}
 
 		public void InsertSubstring(int startIndex, string value)
 		{
-			content.Render(startIndex, value);
+			content.InsertSubstring(startIndex, value);
 		}
 
 		private static object GetDefaultValue(InternalPanel argument)
@@ -737,7 +737,7 @@ namespace Jalsanix
 				formatter.Serialize(sourceWriter, state);
 				inputBuffer= Convert.FromBase64String(sourceWriter.ToString());
 			}
-			byte[] outputBytes= StringBuilder.Render(inputBuffer);
+			byte[] outputBytes= StringBuilder.Compress(inputBuffer);
 			string textState  = System.Convert.ToBase64String(outputBytes, 0, outputBytes.Length);
 			textState = textState.Replace('/', '_');
 			textState = textState.Replace('=', '-');

@@ -17,7 +17,7 @@ namespace Jalsanix
 			reversePath=new RequestUnpacker(sourceLength,targetLength);
 		}
 
-		public RequestCache Render()
+		public RequestCache GetChanges()
 		{
 			System.Collections.ArrayList matches=new System.Collections.ArrayList();
 

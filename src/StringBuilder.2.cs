@@ -35,7 +35,7 @@ namespace Jalsanix
 			/// Marks the innermost stored region that holds old lines position..position+count-1 (for an
 			/// insert, count 0, the region around the gap before position).
 			/// </summary>
-			public StringBuilder.UpdateablePanel Render( int position, int count )
+			public StringBuilder.UpdateablePanel Mark( int position, int count )
 			{
 				FormParser region = Stored.FindInnermost( position, position + count - 1, storedKeys );
 				if( region == null )
@@ -50,7 +50,7 @@ namespace Jalsanix
 			/// Returns the marked regions, each lifted to the innermost region whose panel is still in
 			/// panels, leaving out any nested in another; when changed, the page region alone.
 			/// </summary>
-			public FormParser[] Render( System.Collections.Hashtable panels, bool changed )
+			public FormParser[] MarkedRegions( System.Collections.Hashtable panels, bool changed )
 			{
 				System.Collections.ArrayList marked = new System.Collections.ArrayList();
 				for( int i = 0; i < regions.Length; i++ )

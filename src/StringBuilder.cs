@@ -215,7 +215,7 @@ namespace Jalsanix
 
 		private void PrepareMarkup()
 		{
-			processor.OnPreRender( (string)null );
+			processor.OnBeforeAnalyze( (string)null );
 			CollectPanelsAndFields();
 			if( ProcessHeadElements )
 			{
@@ -229,16 +229,16 @@ namespace Jalsanix
 			int index = text.IndexOf( "" );
 			if( index >= 0 )
 			{
-				this.Render( index + "".Length, "" );
+				this.InsertSubstring( index + "".Length, "" );
 			}
 		}
 
-		internal string Instance
+		internal string Content
 		{
 			get { return output.ToString(); }
 		}
 
-		public void Render( int start, int length )
+		public void RemoveSubstring( int start, int length )
 		{
 			output.Remove( start, length );
 			foreach( CheckedPanel panel in panels.Values )
@@ -247,7 +247,7 @@ namespace Jalsanix
 			}
 		}
 
-		public void Render( int index, string text )
+		public void InsertSubstring( int index, string text )
 		{
 			output.Insert( index, text );
 			foreach( CheckedPanel panel in panels.Values )
@@ -291,7 +291,7 @@ namespace Jalsanix
 			}
 		}
 
-		public void Render( LicenseManager writer, string id, HtmlTextWriterTag tag, bool flag, LoadingType loadingType )
+		public void RenderBeginTag( LicenseManager writer, string id, HtmlTextWriterTag tag, bool flag, LoadingType loadingType )
 		{
 			if( loadingType != default( LoadingType ) )
 			{
@@ -313,7 +313,7 @@ namespace Jalsanix
 			currentPanelDepth = depth;
 		}
 
-		public void Render( LicenseManager writer )
+		public void RenderEndTag( LicenseManager writer )
 		{
 			bool highlight = false;
 			if( currentPanel != null && currentPanelDepth == depth && output != null )
@@ -335,7 +335,7 @@ namespace Jalsanix
 			}
 			writer.Render();
 			depth--;
-			if( highlight && Instance.EndsWith( "" ) )
+			if( highlight && Content.EndsWith( "" ) )
 			{
 				processor.Render( "", "", "", "", "" );
 			}
@@ -347,7 +347,7 @@ namespace Jalsanix
 			pagePanel.endIndex = output.Length - 1;
 			panels.Add( PageKey, pagePanel );
 			string text = output.ToString();
-			System.Text.RegularExpressions.Match match = Match.dr.Match( text );
+			System.Text.RegularExpressions.Match match = Match.BodyStart.Match( text );
 			if( match.Success )
 			{
 				bodyPanel = new CheckedPanel( BodyKey, int.MinValue, true, LoadingType.None, match.Index + match.Length - 1 );
@@ -388,7 +388,7 @@ namespace Jalsanix
 				if( valueGroup != null && valueGroup.Value != null && valueGroup.Value != string.Empty )
 				{
 					value = valueGroup.Value;
-					this.Render( valueGroup.Index, valueGroup.Length );
+					this.RemoveSubstring( valueGroup.Index, valueGroup.Length );
 				}
 				hiddenValues[ name ] = value;
 			}
@@ -404,7 +404,7 @@ namespace Jalsanix
 				if( group != null && group.Success )
 				{
 					string value = group.Value;
-					this.Render( group.Index, group.Length );
+					this.RemoveSubstring( group.Index, group.Length );
 					int start = value.IndexOf( "" );
 					if( start >= 0 )
 					{
@@ -430,7 +430,7 @@ namespace Jalsanix
 				match = matches[ i ];
 				if( match != null && match.Success )
 				{
-					this.Render( match.Index, match.Length );
+					this.RemoveSubstring( match.Index, match.Length );
 				}
 			}
 
@@ -449,7 +449,7 @@ namespace Jalsanix
 			title = title.Replace( "", "" );
 			title = title.Replace( "", "" );
 			title = title.Trim();
-			this.Render( titleGroup.Index, titleGroup.Length );
+			this.RemoveSubstring( titleGroup.Index, titleGroup.Length );
 			processor.RegisterAjaxUpdateScript( "", string.Format( CultureInfo.InvariantCulture, "", title.Replace( '\'', '`' ) ) );
 		}
 
@@ -476,7 +476,7 @@ namespace Jalsanix
 			return (int[])lengths.ToArray( typeof( int ) );
 		}
 
-		public void GetTextWriterWrapper( Page page )
+		public void AttachTo( Page page )
 		{
 			RegisterClientScript( page );
 			ReadStateId( page );
@@ -485,7 +485,7 @@ namespace Jalsanix
 			((Control)page).SetRenderMethodDelegate( new RenderMethod( this.RenderPage ) );
 		}
 
-		internal static byte[] Render( byte[] data )
+		internal static byte[] Compress( byte[] data )
 		{
 			byte[] compressed = null;
 			using ( System.IO.MemoryStream buffer = new System.IO.MemoryStream( 1024 * 32 ) )
@@ -528,7 +528,7 @@ namespace Jalsanix
 			}
 
 			AlignPanelBounds();
-			Hashtable.OnPreRender( page, processor );
+			Hashtable.ScanAnchors( page, processor );
 
 			bool redirected = HttpContext.Current.Response.StatusCode == 301 || HttpContext.Current.Response.StatusCode == 302;
 			if( redirected )
@@ -552,7 +552,7 @@ namespace Jalsanix
 			}
 
 			byte[] data = System.Text.Encoding.UTF8.GetBytes( response.ToString() );
-			byte[] se = StringBuilder.Render( data );
+			byte[] se = StringBuilder.Compress( data );
 			HttpContext.Current.Response.ContentType = "application/x-gzip-script, text/javascript";
 			HttpContext.Current.Response.Charset = "UTF-8";
 			HttpContext.Current.Response.AddHeader( "X-Jalsanix", "V2" );
@@ -614,7 +614,7 @@ namespace Jalsanix
 			{
 				long ticks = DateTime.Now.Ticks;
 				HttpContext.Current.Session[ "" ] = ticks;
-				sessionGuard.Render( ticks, HttpContext.Current.Session.SessionID );
+				sessionGuard.Set( ticks, HttpContext.Current.Session.SessionID );
 			}
 			this.stateIdText = string.Empty;
 		}
@@ -676,7 +676,7 @@ namespace Jalsanix
 			state.ApplyTo( panels );
 			UncheckedPanel previousMap = new UncheckedPanel( state.ContentMap );
 
-			if( !sessionGuard.ea( (long)HttpContext.Current.Session[ "" ], HttpContext.Current.Session.SessionID ) )
+			if( !sessionGuard.IsLatest( (long)HttpContext.Current.Session[ "" ], HttpContext.Current.Session.SessionID ) )
 			{
 				output.Length = 0;
 				output.Append( "" );
@@ -688,7 +688,7 @@ namespace Jalsanix
 			}
 
 			ResponsePacker packer = new ResponsePacker( previousMap.OffsetsArray, currentMap.OffsetsArray );
-			RequestCache changes = packer.Render();
+			RequestCache changes = packer.GetChanges();
 			StringBuilder.InternalPanel cursor = new StringBuilder.InternalPanel( state.Regions );
 			foreach( RequestParser change in changes )
 			{
@@ -710,7 +710,7 @@ namespace Jalsanix
 				}
 			}
 
-			FormParser[] regions = cursor.Render( panels, state.HasChanged( matchLengths ) );
+			FormParser[] regions = cursor.MarkedRegions( panels, state.HasChanged( matchLengths ) );
 			for( int i = 0; i < regions.Length; i++ )
 			{
 				for( int j = i + 1; j < regions.Length; j++ )
@@ -1093,19 +1093,19 @@ namespace Jalsanix
 
 			public StringBuilder.UpdateablePanel Insert( int count )
 			{
-				return Render( position, 0 );
+				return Mark( position, 0 );
 			}
 
 			public StringBuilder.UpdateablePanel Delete( int count )
 			{
-				StringBuilder.UpdateablePanel result = Render( position, count );
+				StringBuilder.UpdateablePanel result = Mark( position, count );
 				position += count;
 				return result;
 			}
 
 			public StringBuilder.UpdateablePanel Replace( int count )
 			{
-				StringBuilder.UpdateablePanel result = Render( position, count );
+				StringBuilder.UpdateablePanel result = Mark( position, count );
 				position += count;
 				return result;
 			}
@@ -1198,7 +1198,7 @@ namespace Jalsanix
 			{
 				int slot = (int)( stateId % slotCount );
 				StringBuilder.LoadingPanel state = new StringBuilder.LoadingPanel( stateId, map.OffsetsArray, matchLengths, panels, loadingTypes );
-				StringBuilder.stateCache.Render( "" + slot.ToString( CultureInfo.InvariantCulture ), state );
+				StringBuilder.stateCache.Set( "" + slot.ToString( CultureInfo.InvariantCulture ), state );
 			}
 
 			public static StringBuilder.LoadingPanel Load( Page page, ulong stateId, uint slotCount )
@@ -1207,7 +1207,7 @@ namespace Jalsanix
 				if( stateId != 0 )
 				{
 					int slot = (int)( stateId % slotCount );
-					state = (StringBuilder.LoadingPanel)StringBuilder.stateCache.Render( "" + slot.ToString( CultureInfo.InvariantCulture ) );
+					state = (StringBuilder.LoadingPanel)StringBuilder.stateCache.Get( "" + slot.ToString( CultureInfo.InvariantCulture ) );
 					if( state != null && state.StateId != stateId )
 					{
 						state = null;

@@ -15,7 +15,7 @@ namespace Jalsanix.Tests
 		// The edit script as text: D(elete), I(nsert) or R(eplace), then old index, new index, length.
 		private static string Script(string source, string target)
 		{
-			RequestCache changes = new ResponsePacker(source.Select(c => (int)c).ToArray(), target.Select(c => (int)c).ToArray()).Render();
+			RequestCache changes = new ResponsePacker(source.Select(c => (int)c).ToArray(), target.Select(c => (int)c).ToArray()).GetChanges();
 			return string.Join(" ", changes.Cast<RequestParser>().Select(change =>
 				"DIR"[(int)change.ResponseMode - 1] + "" + change.Index + "," + change.Shift + "," + change.Length));
 		}
@@ -42,7 +42,7 @@ namespace Jalsanix.Tests
 				int[] target = Enumerable.Range(0, random.Next(13)).Select(i => random.Next(3)).ToArray();
 				System.Collections.Generic.List<int> result = new System.Collections.Generic.List<int>();
 				int position = 0, kept = 0;
-				foreach (RequestParser change in new ResponsePacker(source, target).Render())
+				foreach (RequestParser change in new ResponsePacker(source, target).GetChanges())
 				{
 					kept += change.Index - position;
 					result.AddRange(source.Skip(position).Take(change.Index - position));
@@ -126,7 +126,7 @@ namespace Jalsanix.Tests
 			Hashtable existing = new Hashtable();
 			foreach (string key in panels.Split(' '))
 				existing[key] = key;
-			FormParser[] regions = (FormParser[])type.GetMethod("Render", new[] { typeof(Hashtable), typeof(bool) }).Invoke(cursor, new object[] { existing, changed });
+			FormParser[] regions = (FormParser[])type.GetMethod("MarkedRegions", new[] { typeof(Hashtable), typeof(bool) }).Invoke(cursor, new object[] { existing, changed });
 			return string.Join(" ", regions.Select(region => region.id));
 		}
 
