@@ -30,7 +30,7 @@ namespace Jalsanix
 			return cache;
 		}
 
-		public int[] dw()
+		public int[] LongestCommonSubsequence()
 		{
 			System.Collections.ArrayList common=new System.Collections.ArrayList();
 			OnPreRender(new FormHolder(RegisterAjaxUpdateScript),new FormHolder(SetFocus),common);
@@ -45,21 +45,21 @@ namespace Jalsanix
 		private RequestUnpacker forwardPath;
 		private RequestUnpacker reversePath;
 		
-		public int OnPreRender()
+		public int CommonLength()
 		{
-			return (RegisterAjaxUpdateScript.Length+SetFocus.Length-dy())/2;
+			return (RegisterAjaxUpdateScript.Length+SetFocus.Length-EditDistance())/2;
 		}
 
-		public double dx()
+		public double Similarity()
 		{
 			if (RegisterAjaxUpdateScript.Length+SetFocus.Length==0)
 			{
 				return 1.0;
 			}
-			return 2.0*OnPreRender()/(RegisterAjaxUpdateScript.Length+SetFocus.Length);
+			return 2.0*CommonLength()/(RegisterAjaxUpdateScript.Length+SetFocus.Length);
 		}
 
-		public int dy()
+		public int EditDistance()
 		{
 			FormHolder source=new FormHolder(RegisterAjaxUpdateScript);
 			FormHolder target=new FormHolder(SetFocus);
@@ -95,7 +95,7 @@ namespace Jalsanix
 			return -1;
 		}
 
-		public int GetTextWriterWrapper()
+		public int EditDistanceFromEnd()
 		{
 			FormHolder source=new FormHolder(RegisterAjaxUpdateScript);
 			FormHolder target=new FormHolder(SetFocus);
