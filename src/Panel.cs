@@ -13,9 +13,6 @@ namespace Jalsanix
 	[BrowsableAttribute(true)]
 	public class Panel : System.Web.UI.WebControls.Panel
 	{
-		private const string OnPreRender = "_g9aLdn";
-		private const string Render = "_g9aUpd";
-
 		public Panel()
 			: base()
 		{

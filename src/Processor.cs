@@ -41,7 +41,7 @@ namespace Jalsanix
 
 			protected override void Render(HtmlTextWriter writer) { }
 			
-			public void Render(EventArgs e)
+			public void RaisePreRender(EventArgs e)
 			{
 				this.OnPreRender(e);
 			}
@@ -182,7 +182,7 @@ namespace Jalsanix
 				if (loadingPanel == null)
 					loadingPanel = new LoadingPanel(Page);
 
-				this.loadingPanel.Render(args);
+				this.loadingPanel.RaisePreRender(args);
 			}
 		}
 
