@@ -30,7 +30,7 @@ namespace Jalsanix
         Replace
     }
     /// <summary>
-    /// Unlike ResponseMode, numbering starts at 0, so equal names have values one lower.
+    /// Unlike ResponseMode, numbering starts at 0.
     /// </summary>
     internal enum PanelStream
     {
